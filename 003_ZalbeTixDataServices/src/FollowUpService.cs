@@ -98,14 +98,14 @@ WHERE Id = @T;", new { T = ticketId.Value }).ConfigureAwait(false);
             FollowUpFilter.Today   => "f.Status IN (0,1) AND f.DueAt >= @S AND f.DueAt < @E",
             FollowUpFilter.Overdue => "f.Status IN (0,1) AND f.DueAt < @S",
             FollowUpFilter.Pending => "f.Status = 0",
-            FollowUpFilter.Waiting => "f.Status = 1",
-            FollowUpFilter.Closed  => "f.Status IN (2,3)",
+            FollowUpFilter.SmsSent => "f.Status = 1",
+            FollowUpFilter.Done  => "f.Status IN (2,3)",
             _ => "1=1"
         };
         if (!string.IsNullOrWhiteSpace(term))
             where += " AND (c.Name LIKE @T OR c.Phone LIKE @T OR c.PhoneCore LIKE @T OR t.Plate LIKE @T OR f.Title LIKE @T OR f.Note LIKE @T)";
 
-        var order = filter == FollowUpFilter.Closed ? "ORDER BY f.DoneAt DESC, f.DueAt DESC" : "ORDER BY f.DueAt ASC";
+        var order = filter == FollowUpFilter.Done ? "ORDER BY f.DoneAt DESC, f.DueAt DESC" : "ORDER BY f.DueAt ASC";
 
         using var conn = _factory.Create();
         var rows = await conn.QueryAsync<CustomerFollowUp>(
@@ -236,7 +236,7 @@ FROM dbo.CustomerFollowUps WHERE Status IN (0,1);", new { S = start0, E = end0 }
         {
             CustomerId = t.CustomerId.Value,
             ServiceTicketId = t.Id,
-            Kind = FollowUpKind.Bakim,
+            Kind = FollowUpKind.ServiceReminder,
             Title = $"Bakım hatırlatma {t.Plate} (#{t.ServiceNo})",
             DueAt = due.ToUniversalTime(),
             SendSms = true,
@@ -274,7 +274,7 @@ ORDER BY t.Id;").ConfigureAwait(false)).ToList();
                 {
                     CustomerId = t.CustomerId!.Value,
                     ServiceTicketId = t.Id,
-                    Kind = FollowUpKind.Bakim,
+                    Kind = FollowUpKind.ServiceReminder,
                     Title = $"Bakım hatırlatma {t.Plate} (#{t.ServiceNo})",
                     DueAt = (pastDue ? tomorrow : due).ToUniversalTime(),   // süresi geçmişse "yarın"a çek
                     SendSms = !pastDue,   // süresi geçmişse SMS yok, aranacak

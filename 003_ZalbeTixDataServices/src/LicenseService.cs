@@ -103,12 +103,12 @@ public sealed class LicenseService : ILicenseService
         if (daysLeft >= 0)
         {
             if (clockTampered)
-                return new LicenseCheckResult { Status = LicenseStatus.ClockTampered, Info = info, DaysLeft = daysLeft,
+                return new LicenseCheckResult { Status = LicenseStatus.ClockAnomaly, Info = info, DaysLeft = daysLeft,
                     Message = "⚠ Sistem saati geri alınmış görünüyor. Lütfen tarih/saati düzeltin." };
             var msg = info.IsTrial ? $"Deneme sürümü — {daysLeft} gün kaldı"
                     : daysLeft <= 30 ? $"Lisans {daysLeft} gün sonra doluyor"
                     : "Lisans geçerli";
-            return new LicenseCheckResult { Status = LicenseStatus.Ok, Info = info, DaysLeft = daysLeft, Message = msg };
+            return new LicenseCheckResult { Status = LicenseStatus.Active, Info = info, DaysLeft = daysLeft, Message = msg };
         }
 
         // Süre doldu: ek süre penceresini ve kiralama durumunu kontrol et.
@@ -116,7 +116,7 @@ public sealed class LicenseService : ILicenseService
         bool leased = info.LeaseUntilDate is not null && info.ValidUntilDate is not null && info.LeaseUntilDate < info.ValidUntilDate;
 
         if (pastDays <= GraceDays)
-            return new LicenseCheckResult { Status = LicenseStatus.Grace, Info = info, DaysLeft = daysLeft,
+            return new LicenseCheckResult { Status = LicenseStatus.InGrace, Info = info, DaysLeft = daysLeft,
                 Message = leased ? $"⚠ Lisans sunucuyla doğrulanamadı — internete bağlanıp 'Etkinleştir / Yenile' deyin ({GraceDays - pastDays + 1} gün)."
                                  : $"⚠ Lisans süresi doldu — {GraceDays - pastDays + 1} gün içinde yenilenmezse uygulama kapanacak." };
 

@@ -67,7 +67,7 @@ public sealed class ServiceTicketService : IServiceTicketService
     /// </summary>
     private async Task AutoFollowUpAsync(int ticketId, ServiceStatus status)
     {
-        if (status is not (ServiceStatus.Ready or ServiceStatus.Delivered)) return;
+        if (status is not (ServiceStatus.Completed or ServiceStatus.Delivered)) return;
         try
         {
             var id = await _followUps.EnsureForFinishedTicketAsync(ticketId).ConfigureAwait(false);
@@ -178,7 +178,7 @@ public sealed class ServiceTicketService : IServiceTicketService
                 // Hedef: fiş AKTİFse ve İade (5) değilse, stok bağlı her kalemin toplam miktarı — satış.
                 // Silindiyse/iade edildiyse hedef boş: bekleyen her şey iade edilsin.
                 var target = new Dictionary<int, decimal>();
-                if (ticket.isActive && ticket.statusValue != (byte)ServiceStatus.Returned)
+                if (ticket.isActive && ticket.statusValue != (byte)ServiceStatus.Cancelled)
                 {
                     IEnumerable<(int catalogItemId, decimal qty)> rows = await conn.QueryAsync<(int, decimal)>("""
                         SELECT CatalogItemId, SUM(Quantity)

@@ -42,15 +42,15 @@ public sealed class ShellStatsService : IShellStatsService
         {
             switch (r.Status)
             {
-                case (byte)ServiceTicketStatus.Open:
-                case (byte)ServiceTicketStatus.WaitingStock:
+                case (byte)ServiceStatus.Open:
+                case (byte)ServiceStatus.Waiting:
                     s.OpenTickets += r.Cnt;
                     break;
-                case (byte)ServiceTicketStatus.InProgress:
+                case (byte)ServiceStatus.InProgress:
                     s.OpenTickets += r.Cnt;
                     s.InProgress = r.Cnt;
                     break;
-                case (byte)ServiceTicketStatus.AwaitingDelivery:
+                case (byte)ServiceStatus.Completed:
                     s.AwaitingDelivery = r.Cnt;
                     break;
             }

@@ -27,7 +27,7 @@ OUTER APPLY (
     FROM dbo.SupplierTransactions t WHERE t.SupplierId = s.Id AND t.IsVoid = 0
 ) x";
 
-    public async Task<IReadOnlyList<Supplier>> ListAsync(string? term, int top = 500, bool onlyWithDebt = false)
+    public async Task<IReadOnlyList<Supplier>> ListAsync(string? term = null, int top = 500, bool onlyWithDebt = false)
     {
         using var conn = _factory.Create();
         var where = "WHERE s.IsActive = 1";

@@ -131,7 +131,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
             // İş emrine işle (çift-fatura koruması: zaten fatura varsa yazılmaz).
             byte type = (byte)(r.IsEfatura ? 1 : 3);
             var saved = await _tickets.SetInvoiceInfoAsync(t.Id, r.Uuid, r.InvoiceNo, type);
-            await RecordAsync(IssuedInvoiceKind.ServiceSale, ticketId: t.Id, supplierId: null,
+            await RecordAsync(IssuedInvoiceKind.Sale, ticketId: t.Id, supplierId: null,
                 name: req.CustomerName, taxNo: req.CustomerTaxNo, r: r, type: type, refUuid: null, refNo: null, draft: dlg.WasDraft);
 
             if (!saved)
@@ -233,7 +233,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
     /// <summary>Fatura defterinden seçilen faturayı iptal eder.</summary>
     public async Task<bool> CancelIssuedAsync(IssuedInvoice inv)
     {
-        if (inv.ServiceTicketId is int tid && inv.Kind == IssuedInvoiceKind.ServiceSale) return await CancelForTicketAsync(tid);
+        if (inv.ServiceTicketId is int tid && inv.Kind == IssuedInvoiceKind.Sale) return await CancelForTicketAsync(tid);
         if (!CanIssue) { MessageDialog.Error("Yetki yok", "Fatura iptal yetkiniz yok."); return false; }
         try
         {
@@ -256,7 +256,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
             await _ledger.MarkCancelledAsync(inv.Uuid, dlg.Reason + (ok ? "" : " (yalnız programda)"), CurrentSession.UserIdOrNull);
 
             // İade faturasıysa işe bağlı sayacı geri al.
-            if (inv.Kind == IssuedInvoiceKind.ServiceRefund && inv.ServiceTicketId is int rtid)
+            if (inv.Kind == IssuedInvoiceKind.CustomerReturn && inv.ServiceTicketId is int rtid)
                 await _tickets.SetReturnInvoiceAsync(rtid, inv.Uuid, inv.InvoiceNo, -inv.Gross);
 
             MessageDialog.Info("İptal edildi",
@@ -342,7 +342,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
 
             var type = (byte)(r0.IsEfatura ? 1 : 3);
 
-            await RecordAsync(IssuedInvoiceKind.ServiceRefund, ticketId: t.Id, supplierId: null,
+            await RecordAsync(IssuedInvoiceKind.CustomerReturn, ticketId: t.Id, supplierId: null,
                 name: req.CustomerName, taxNo: req.CustomerTaxNo, r: r0, type: type,
                 refUuid: t.InvoiceUuid, refNo: t.InvoiceNo, draft: wasDraft);
 
@@ -447,7 +447,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
 
             var type = (byte)(r0.IsEfatura ? 1 : 3);
 
-            await RecordAsync(IssuedInvoiceKind.SupplierRefund, ticketId: null, supplierId: supplierId,
+            await RecordAsync(IssuedInvoiceKind.SupplierReturn, ticketId: null, supplierId: supplierId,
                 name: req.CustomerName, taxNo: req.CustomerTaxNo, r: r0, type: type,
                 refUuid: invoice.Uuid, refNo: invoice.InvoiceNo, draft: wasDraft);
 

@@ -204,7 +204,7 @@ public partial class CustomersViewModel : ViewModelBase, INavigatedTo
         var f = new CustomerFollowUp
         {
             CustomerId = c.Id, CustomerName = c.Name, CustomerPhone = c.DisplayPhone, Plate = c.LastPlate,
-            Kind = FollowUpKind.Suggestion,
+            Kind = FollowUpKind.Call,
             DueAt = DateTime.Today.AddDays(1).AddHours(10).ToUniversalTime(),
             SendSms = false
         };

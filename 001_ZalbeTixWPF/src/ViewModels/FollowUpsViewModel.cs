@@ -117,7 +117,7 @@ public partial class FollowUpsViewModel : ViewModelBase, INavigatedTo
     {
         if (!CanManage) { StatusMessage = "Yetkiniz yok (Müşteri takip)."; return; }
         // Hızlı ekleme: bakım takibi, "yarın" 10:00 varsayılanı.
-        var f = new CustomerFollowUp { Kind = FollowUpKind.MaintenanceService, DueAt = DateTime.Today.AddDays(1).AddHours(10).ToUniversalTime() };
+        var f = new CustomerFollowUp { Kind = FollowUpKind.ServiceReminder, DueAt = DateTime.Today.AddDays(1).AddHours(10).ToUniversalTime() };
         var dlg = new FollowUpEditDialog(_followUps, _customers, _sms, _settings, f);
         if (dlg.ShowDialog() == true) { StatusMessage = "✓ Takip planlandı"; await LoadAsync(); }
     }

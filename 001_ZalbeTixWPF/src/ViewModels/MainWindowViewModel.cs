@@ -141,21 +141,21 @@ public partial class MainWindowViewModel : ViewModelBase
 
             LicenseText = result.Status switch
             {
-                LicenseStatus.Valid => daysLeft <= 30
+                LicenseStatus.Active => daysLeft <= 30
                     ? $"🔑 {cust}{edition} · {daysLeft} gün kaldı"
                     : $"🔑 {cust}{edition} · {info?.ValidUntilDate:dd.MM.yyyy}",
                 LicenseStatus.InGrace => $"⚠ {cust}süre doldu · ek süre {System.Math.Max(result.DaysLeft, 0)} gün",
                 LicenseStatus.ClockAnomaly => $"⚠ {cust}sistem saati uyarısı",
                 LicenseStatus.Expired => "⛔ Lisans süresi doldu",
-                LicenseStatus.WrongMachine => "⛔ Lisans bu makineye ait değil",
+                LicenseStatus.HardwareMismatch => "⛔ Lisans bu makineye ait değil",
                 LicenseStatus.Invalid => "⛔ Lisans geçersiz",
                 _ => "⛔ Lisans yok",
             };
             LicenseColor = result.Status switch
             {
                 LicenseStatus.InGrace or LicenseStatus.ClockAnomaly => "#FFD97706",
-                LicenseStatus.Valid when daysLeft <= 30 => "#FFD97706",
-                LicenseStatus.Valid => "#FF2E7D32",
+                LicenseStatus.Active when daysLeft <= 30 => "#FFD97706",
+                LicenseStatus.Active => "#FF2E7D32",
                 _ => "#FFC62828",
             };
             LicenseTooltip = (info is null ? result.Message

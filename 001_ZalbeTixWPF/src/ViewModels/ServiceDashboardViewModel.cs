@@ -43,7 +43,7 @@ public partial class ServiceDashboardViewModel : ViewModelBase, INavigatedTo
         new DashboardFilter("Aktif İşler", null, includeClosed: false),
         new DashboardFilter("🆕 Açık", ServiceStatus.Open, false),
         new DashboardFilter("🔧 İşlemde", ServiceStatus.InProgress, false),
-        new DashboardFilter("⏸ Bekliyor", ServiceStatus.WaitingForParts, false),
+        new DashboardFilter("⏸ Bekliyor", ServiceStatus.Waiting, false),
         new DashboardFilter("✅ Tamamlandı", ServiceStatus.Completed, false),
         new DashboardFilter("📦 Teslim", ServiceStatus.Delivered, true),
         new DashboardFilter("❌ İptal", ServiceStatus.Cancelled, true),

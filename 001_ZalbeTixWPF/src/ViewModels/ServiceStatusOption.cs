@@ -16,7 +16,7 @@ public sealed class ServiceStatusOption
 
     public static readonly IReadOnlyList<ServiceStatusOption> All = new[]
     {
-        new ServiceStatusOption(ServiceStatus.New,       "🆕 Açık",        "#FF3B82F6"),
+        new ServiceStatusOption(ServiceStatus.Open,       "🆕 Açık",        "#FF3B82F6"),
         new ServiceStatusOption(ServiceStatus.InProgress,"🔧 İşlemde",     "#FFE07B00"),
         new ServiceStatusOption(ServiceStatus.Waiting,   "⏸ Bekliyor",      "#FFB08800"),
         new ServiceStatusOption(ServiceStatus.Completed, "✅ Tamamlandı",   "#FF2E7D32"),

@@ -146,7 +146,7 @@ public partial class ServiceTicketEditorViewModel : ViewModelBase, INavigatedTo
     public bool CanIssueInvoice => _invoiceFlow.CanIssue;
     public bool CanIssueInvoiceNow => CanIssueInvoice && !HasInvoice && Lines.Count > 0
 
-        && SelectedStatus?.Value != ServiceStatus.CancelledUncollected;
+        && SelectedStatus?.Value != ServiceStatus.Cancelled;
 
     // ─── Yetkiler ───
     public bool CanViewCost => CurrentSession.CanViewCost;
@@ -393,7 +393,7 @@ public partial class ServiceTicketEditorViewModel : ViewModelBase, INavigatedTo
             {
                 CustomerId = _customerId.Value, CustomerName = CustomerName, CustomerPhone = CustomerPhone,
                 ServiceTicketId = _ticketId, ServiceNo = sno <= 0 ? null : sno, Plate = Plate,
-                Kind = FollowUpKind.Maintenance, Title = "Bakım hatırlatma " + Plate + (sno > 0 ? $" (#{sno})" : ""),
+                Kind = FollowUpKind.ServiceReminder, Title = "Bakım hatırlatma " + Plate + (sno > 0 ? $" (#{sno})" : ""),
                 DueAt = DateTime.Today.AddMonths(months).AddHours(10).ToUniversalTime(), SendSms = true
             };
         }
@@ -449,7 +449,7 @@ public partial class ServiceTicketEditorViewModel : ViewModelBase, INavigatedTo
         {
             CustomerId = _customerId.Value, CustomerName = CustomerName, CustomerPhone = CustomerPhone,
             ServiceTicketId = _ticketId, ServiceNo = sno <= 0 ? null : sno, Plate = Plate,
-            Kind = FollowUpKind.Maintenance, Title = "Bakım hatırlatma " + Plate + (sno > 0 ? $" (#{sno})" : ""),
+            Kind = FollowUpKind.ServiceReminder, Title = "Bakım hatırlatma " + Plate + (sno > 0 ? $" (#{sno})" : ""),
             DueAt = DateTime.Today.AddMonths(months).AddHours(10).ToUniversalTime(), SendSms = true
         };
         var dlg = new Views.Dialogs.FollowUpEditDialog(_followUps, _customers, _sms, _settings, planned,

@@ -23,7 +23,7 @@ public interface IAppSettingsService
     Task<decimal> GetDecimalAsync(string key, decimal fallback);
     Task<bool> GetBoolAsync(string key, bool fallback);
     Task SetAsync(string key, string? value);
-    Task<IReadOnlyDictionary<string, string>> GetAllAsync();
+    Task<IReadOnlyDictionary<string, string?>> GetAllAsync();
 }
 
 /// <summary>PIN ile giriş; kullanıcıyı ve yetki kodlarını döner.</summary>
@@ -47,7 +47,7 @@ public interface ILicenseService
     /// <summary>Lisans metnini doğrular ve kurar.</summary>
     LicenseCheckResult TryInstall(string licenseFileText);
     string GetHardwareId();
-    LicenseCheckResult Current { get; }
+    LicenseCheckResult? Current { get; }
 }
 
 /// <summary>
@@ -119,16 +119,16 @@ public interface IServiceTicketService
     /// <summary>Müşterinin fişlerine ait tahsilat/iade kayıtları.</summary>
     Task<IReadOnlyList<ServiceTicketPayment>> GetPaymentsByCustomerAsync(int customerId, int top = 200);
 
-    /// <summary>Müşteri tahsilatını fişlere dağıtır; her fiş için (fiş, ödeme, dağıtılan tutar) döner.</summary>
-    Task<IReadOnlyList<(int TicketId, int PaymentId, decimal Distributed)>> AddCustomerPaymentAsync(
+    /// <summary>Müşteri tahsilatını fişlere dağıtır; her fiş için (fiş, servis no, dağıtılan tutar) döner.</summary>
+    Task<IReadOnlyList<(int TicketId, int ServiceNo, decimal Amount)>> AddCustomerPaymentAsync(
         int customerId, decimal amount, PaymentMethod method, string? note, int? userId);
 
     /// <summary>Kesilen faturanın bilgilerini fişe işler.</summary>
-    Task<bool> SetInvoiceInfoAsync(int ticketId, string? uuid, string? invoiceNo, byte? invoiceType);
+    Task<bool> SetInvoiceInfoAsync(int ticketId, string uuid, string? invoiceNo, byte? invoiceType);
     /// <summary>Fişteki fatura bilgisini iptal gerekçesiyle temizler.</summary>
     Task ClearInvoiceAsync(int ticketId, string? cancelReason);
     /// <summary>İade faturasını fişe işler.</summary>
-    Task SetReturnInvoiceAsync(int ticketId, string uuid, string invoiceNo, decimal gross);
+    Task SetReturnInvoiceAsync(int ticketId, string uuid, string? invoiceNo, decimal gross);
 
     /// <summary>Geçmiş servis kalemlerinden satır önerileri.</summary>
     Task<IReadOnlyList<ServiceLineSuggestion>> GetLineSuggestionsAsync(string? term = null, int maxResults = 30);

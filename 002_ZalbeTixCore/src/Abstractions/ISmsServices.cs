@@ -6,7 +6,7 @@ namespace ZalbeTix.Core.Abstractions;
 public interface ISmsSender
 {
     string Name { get; }
-    Task<(bool Ok, string? Detail, string? MessageId)> SendAsync(
+    Task<(bool ok, string? providerRef, string? error)> SendAsync(
         string phone, string text, SmsConfig cfg, CancellationToken ct = default);
 }
 

@@ -74,14 +74,14 @@ public interface IFollowUpService
     /// <summary>SMS sonucunu işler.</summary>
     Task MarkSmsAsync(int id, bool ok, string? result);
 
-    /// <summary>(Bekleyen toplam, bugün) — menü rozeti.</summary>
-    Task<(int Pending, int Today)> GetCountsAsync();
+    /// <summary>(Bugün, geciken) — menü rozeti.</summary>
+    Task<(int Today, int Overdue)> GetCountsAsync();
 
     Task<bool> HasOpenForTicketAsync(int serviceTicketId);
     Task<CustomerFollowUp?> GetOpenForTicketAsync(int serviceTicketId);
     Task<int> GetFollowUpMonthsAsync();
     Task<int?> EnsureForFinishedTicketAsync(int serviceTicketId);
-    Task<(int, int)> BackfillAsync();
+    Task<(int Created, int Skipped)> BackfillAsync();
 }
 
 /// <summary>
@@ -108,8 +108,8 @@ public interface IQuoteService
     /// Dönüş: yeni servis fişi Id.
     /// </summary>
     Task<int> ConvertToTicketAsync(int quoteId, int? userId);
-    /// <summary>Sayaçlar — (açık kayıt sayısı, bugün eklenen).</summary>
-    Task<(int Open, int Today)> GetCountsAsync();
+    /// <summary>Sayaçlar — (açık teklif sayısı, açık sipariş sayısı).</summary>
+    Task<(int OpenQuotes, int OpenOrders)> GetCountsAsync();
 }
 
 /// <summary>
@@ -118,16 +118,16 @@ public interface IQuoteService
 public interface IInvoiceIssuer
 {
     /// <summary>Yapılandırma kontrolü.</summary>
-    Task<(bool Ok, string Message)> CheckConfiguredAsync(CancellationToken ct = default);
+    Task<(bool ok, string? message)> CheckConfiguredAsync(CancellationToken ct = default);
     /// <summary>Alıcı kontrolü.</summary>
-    Task<(bool Ok, string Message)> CheckRecipientAsync(string taxNo, CancellationToken ct = default);
+    Task<(bool isEfatura, string? alias)> CheckRecipientAsync(string taxNo, CancellationToken ct = default);
     /// <summary>Fatura düzenler (<paramref name="mode"/>).</summary>
     Task<InvoiceIssueResult> IssueAsync(InvoiceIssueRequest request, InvoiceIssueMode mode,
                                         CancellationToken ct = default);
     /// <summary>
     /// Faturayı iptal eder.
     /// </summary>
-    Task<(bool Ok, string Message)> CancelAsync(string uuid, byte invoiceType, string reason,
+    Task<(bool ok, string? message)> CancelAsync(string uuid, byte invoiceType, string reason,
                                                 string? invoiceNo = null, string? buyerName = null,
                                                 DateTime? issueDate = null, CancellationToken ct = default);
 }
@@ -171,10 +171,55 @@ public interface IHizliEfaturaClient
 {
     bool IsConfigured { get; }
     string? LastError { get; }
-    Task<(bool Ok, string Message)> TestConnectionAsync(CancellationToken ct = default);
-    Task<(bool Ok, string Message)> LoginAsync(CancellationToken ct = default);
+    Task<(bool ok, string? error)> TestConnectionAsync(CancellationToken ct = default);
+    Task<(bool ok, string? error)> LoginAsync(CancellationToken ct = default);
     Task<IReadOnlyList<EfaturaInboxItem>> GetIncomingAsync(DateTime start, DateTime end, bool onlyNew,
                                                            CancellationToken ct = default);
     Task<ParsedInvoice?> GetInvoiceAsync(string uuid, CancellationToken ct = default);
     Task<bool> MarkAccountedAsync(string uuid, CancellationToken ct = default);
+}
+
+/// <summary>Tedarikçi kartı, ekstre ve borç işlemleri.</summary>
+public interface ISupplierService
+{
+    Task<IReadOnlyList<Supplier>> ListAsync(string? term = null, int top = 500, bool onlyWithDebt = false);
+    Task<Supplier?> GetByIdAsync(int id);
+    Task<int> SaveAsync(Supplier s);
+    Task DeactivateAsync(int id);
+    /// <summary>Vergi no, yoksa ad ile bulur; yoksa ekler.</summary>
+    Task<Supplier?> FindOrCreateAsync(string? taxNo, string? name);
+    Task<IReadOnlyList<SupplierTransaction>> GetTransactionsAsync(int supplierId, int top = 500);
+    /// <summary>Alış faturası (borç); aynı belge UUID'si bir kez kaydedilir.</summary>
+    Task<bool> AddInvoiceAsync(int supplierId, decimal amount, string? docNo, string? docUuid, DateTime docDate, string? note, int? userId);
+    Task<int> AddPaymentAsync(int supplierId, decimal amount, PaymentMethod method, string? note, int? userId, DateTime? date = null);
+    Task<int> AddReturnAsync(int supplierId, decimal amount, string? docNo, string? note, int? userId, DateTime? date = null);
+    Task VoidTransactionAsync(int txId, int? userId);
+    /// <summary>Verilen UUID'lerden kaydı olanlar.</summary>
+    Task<IReadOnlySet<string>> GetRecordedDocUuidsAsync(IEnumerable<string?> uuids);
+    /// <summary>(Borçlu tedarikçi sayısı, toplam borç).</summary>
+    Task<(int Count, decimal Toplam)> GetDebtSummaryAsync();
+}
+
+/// <summary>Kullanıcılar, roller ve yetkiler.</summary>
+public interface IUserService
+{
+    Task<IReadOnlyList<User>> ListAsync(bool includeInactive = false);
+    Task<User?> GetByIdAsync(int id);
+    /// <summary>Id=0 ise ekler; <paramref name="newPin"/> doluysa PIN'i değiştirir.</summary>
+    Task<int> SaveAsync(User user, string? newPin);
+    Task SetActiveAsync(int id, bool isActive);
+    Task<IReadOnlyList<Role>> GetRolesAsync();
+    Task<IReadOnlyList<Permission>> GetPermissionsAsync();
+    Task<int> SaveRoleAsync(Role role);
+    Task<bool> DeleteRoleAsync(int roleId);
+}
+
+/// <summary>Araç marka/model kataloğu.</summary>
+public interface IVehicleCatalogService
+{
+    Task<IReadOnlyList<VehicleBrand>> GetBrandsAsync();
+    Task<IReadOnlyList<VehicleModel>> GetModelsAsync(int brandId);
+    Task<IReadOnlyList<string>> GetModelNamesAsync(string brandName);
+    Task<int> EnsureBrandAsync(string name);
+    Task EnsureModelAsync(string brandName, string modelName);
 }

@@ -63,7 +63,16 @@ public enum LicenseStatus
 
     ExpiringSoon = 4,
     Active,
-    Trial
+    Trial,
+
+    /// <summary>Süre doldu; ek süre boyunca uygulama çalışmaya devam eder.</summary>
+    InGrace,
+
+    /// <summary>Sistem saati geri alınmış.</summary>
+    ClockAnomaly,
+
+    /// <summary>Lisans bu makineye ait değil.</summary>
+    HardwareMismatch
 }
 
 public sealed class LicenseCheckResult
@@ -74,7 +83,7 @@ public sealed class LicenseCheckResult
 
     /// <summary>Uygulama çalışmaya devam edebilir mi?</summary>
     public bool IsAllowed => Status is LicenseStatus.Active or LicenseStatus.ExpiringSoon
-                                    or LicenseStatus.Trial;
+                                    or LicenseStatus.Trial or LicenseStatus.InGrace;
 
     /// <summary>Negatifse payload'taki tarih aşılmış demektir.</summary>
     public int DaysLeft { get; init; }

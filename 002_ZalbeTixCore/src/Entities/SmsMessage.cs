@@ -24,7 +24,7 @@ public sealed class SmsMessage
     public string StatusLabel => Status switch
     {
         SmsStatus.Sent => "✅ Gönderildi",
-        SmsStatus.Logged => "📝 Test (gönderilmedi)",
+        SmsStatus.TestLogged => "📝 Test (gönderilmedi)",
         _ => "⚠ Hata"
     };
 }

@@ -35,9 +35,9 @@ public sealed class Supplier
 /// <summary>Tedarikçi hareket türü.</summary>
 public enum SupplierTxKind
 {
-    Invoice = 0, // borç (alış faturası)
-    Payment = 1, // ödeme (tahsilat ile aynı mantık, ters yön)
-    Return = 2,  // iade (bakiye düşer)
+    Invoice = 1, // borç (alış faturası)
+    Payment = 2, // ödeme (tahsilat ile aynı mantık, ters yön)
+    Return = 3,  // iade (bakiye düşer)
 }
 
 /// <summary>Tedarikçi ekstresi hareket satırı.</summary>

@@ -257,7 +257,7 @@ VALUES (@Uuid, @AppType, @InvoiceNo, @SupplierName, @SupplierTaxNo, @IssueDate, 
                     decimal cost = line.UnitPriceInclVat;
                     var newItem = new CatalogItem
                     {
-                        Kind = Core.Entities.ServiceItemKind.Parca,
+                        Kind = Core.Entities.ServiceItemKind.Part,
                         Name = name,
                         Code = line.SellerItemCode,
                         Cost = cost,

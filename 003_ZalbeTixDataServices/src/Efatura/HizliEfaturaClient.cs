@@ -45,7 +45,7 @@ public sealed class HizliEfaturaClient : IHizliEfaturaClient
         _wsUser    = await _settings.GetAsync("Efatura.Hizli.WsUser").ConfigureAwait(false);
         _wsPass    = await _settings.GetAsync("Efatura.Hizli.WsPass").ConfigureAwait(false);
         var custom = await _settings.GetAsync("Efatura.Hizli.BaseUrl").ConfigureAwait(false);
-        var test   = await _settings.GetBoolAsync("Efatura.Hizli.Test", defaultValue: true).ConfigureAwait(false);
+        var test   = await _settings.GetBoolAsync("Efatura.Hizli.Test", fallback: true).ConfigureAwait(false);
         _baseUrl = !string.IsNullOrWhiteSpace(custom) ? custom!.TrimEnd('/') :
                   (test ? BaseTest : BaseProd);
     }

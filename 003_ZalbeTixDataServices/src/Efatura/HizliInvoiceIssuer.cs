@@ -65,7 +65,7 @@ public sealed class HizliInvoiceIssuer : IInvoiceIssuer
         return cfg;
     }
 
-    public async Task<(bool ok, string message)> CheckConfiguredAsync(CancellationToken ct = default)
+    public async Task<(bool ok, string? message)> CheckConfiguredAsync(CancellationToken ct = default)
     {
         var c = await LoadAsync().ConfigureAwait(false);
         if (!c.HasCreds) return (false, "Hızlı e-Fatura kimlik bilgileri eksik (⚙ Ayarlar → e-Fatura).");
@@ -400,7 +400,7 @@ public sealed class HizliInvoiceIssuer : IInvoiceIssuer
     // İptal
     // ------------------------------------------------------------------
 
-    public async Task<(bool ok, string message)> CancelAsync(string uuid, byte invoiceType, string reason,
+    public async Task<(bool ok, string? message)> CancelAsync(string uuid, byte invoiceType, string reason,
         string? invoiceNo = null, string? buyerName = null, DateTime? issueDate = null, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(uuid)) return (false, "ETTN boş.");

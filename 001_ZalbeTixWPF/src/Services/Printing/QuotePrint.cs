@@ -13,7 +13,7 @@ public static class QuotePrint
     {
         string st(string k) => settings.TryGetValue(k, out var v) ? v ?? string.Empty : string.Empty;
 
-        var isOrder = full.Kind == QuoteKind.ServiceOrder;
+        var isOrder = full.Kind == QuoteKind.Order;
         var doc = new TablePrinter.Doc
         {
             Title = (isOrder ? "S\u0130PAR\u0130\u015e " : "TEKL\u0130F ") + (string.IsNullOrWhiteSpace(full.QuoteNo) ? "(kaydedilmedi)" : full.QuoteNo),

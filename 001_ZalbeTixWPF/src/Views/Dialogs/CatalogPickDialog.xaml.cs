@@ -48,7 +48,7 @@ public partial class CatalogPickDialog : DialogBase
             // Typing "f", "fi", "fil" within 200 ms cancels the first two delays, so only "fil"
             // reaches the service.
             await Task.Delay(200, cts.Token);
-            var items = await _catalog.ListAsync(string.IsNullOrWhiteSpace(term) ? null : term.Trim(), ServiceItemKind.Parca, false, 200);
+            var items = await _catalog.ListAsync(string.IsNullOrWhiteSpace(term) ? null : term.Trim(), ServiceItemKind.Part, false, 200);
             // ListAsync gets no token, so a result that arrives after a newer search started is
             // dropped here.
             if (cts.IsCancellationRequested) return;

@@ -42,7 +42,7 @@ public partial class CatalogPickerDialog : DialogBase
     /// </summary>
     private ServiceItemKind? SelectedKind => KindList.SelectedIndex switch
     {
-        1 => ServiceItemKind.Parca, 2 => ServiceItemKind.Iscilik, _ => null,
+        1 => ServiceItemKind.Part, 2 => ServiceItemKind.Labor, _ => null,
     };
 
     private async Task LoadAsync()

@@ -161,7 +161,7 @@ public partial class FollowUpEditDialog : DialogBase
         if (!TimeSpan.TryParse(TimeBox.Text.Trim(), out var tod) || tod < TimeSpan.Zero || tod >= TimeSpan.FromDays(1))
             tod = new TimeSpan(10, 0, 0);
 
-        _model.Kind = (KindBox.SelectedItem as KindOption)?.Kind ?? FollowUpKind.Reminder;
+        _model.Kind = (KindBox.SelectedItem as KindOption)?.Kind ?? FollowUpKind.ServiceReminder;
         // The picked local date plus the time of day is converted to UTC, the inverse of the
         // constructor's ToLocalTime.
         _model.DueAt = (DatePick.SelectedDate.Value.Date + tod).ToUniversalTime();
@@ -190,9 +190,9 @@ public partial class FollowUpEditDialog : DialogBase
 
     private static readonly KindOption[] Kinds =
     {
-        new(FollowUpKind.Reminder, "🔧 Servis hatırlatma"),
-        new(FollowUpKind.QuoteFollowUp, "📝 Teklif takibi"),
-        new(FollowUpKind.OrderFollowUp, "📦 Sipariş takibi"),
+        new(FollowUpKind.ServiceReminder, "🔧 Servis hatırlatma"),
+        new(FollowUpKind.Quote, "📝 Teklif takibi"),
+        new(FollowUpKind.Order, "📦 Sipariş takibi"),
         new(FollowUpKind.Call, "📞 Arama"),
         new(FollowUpKind.Other, "✱ Diğer"),
     };

@@ -87,8 +87,8 @@ public partial class StockAdjustDialog : DialogBase
         if (delta == 0) { ErrText.Text = IsCount ? "Sayım eldekiyle aynı; değişiklik yok." : "Miktar 0 olamaz."; return; }
         // Return-in and supplier return share the Return reason; only the note label tells them
         // apart.
-        var reason = IsCount ? StockMoveReason.Audit
-            : ModeOut.IsChecked == true ? StockMoveReason.Adjust
+        var reason = IsCount ? StockMoveReason.Count
+            : ModeOut.IsChecked == true ? StockMoveReason.Adjustment
             : StockMoveReason.Return;
         var label = IsCount ? "Sayım düzeltme"
             : ModeReturnIn.IsChecked == true ? "İade girişi"

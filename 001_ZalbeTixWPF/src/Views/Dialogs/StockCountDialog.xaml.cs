@@ -212,7 +212,7 @@ public partial class StockCountDialog : DialogBase
                 {
                     CatalogItemId = r.Item.Id,
                     Delta = r.Diff,
-                    Reason = StockMoveReason.CountAdjust,
+                    Reason = StockMoveReason.Count,
                     RefType = "Count",
                     UnitCost = r.Item.Cost,
                     Note = $"{note} · eldeki {r.OnHand:0.##} → sayılan {r.Counted:0.##}",

@@ -60,8 +60,7 @@ public partial class StockHistoryDialog : DialogBase
 
     private static string Label(StockMoveReason r) => r switch
     {
-        StockMoveReason.Sale => "🧾 e-Fatura girişi",
-        StockMoveReason.TicketConsume => "🔧 İş emri satışı",
+        StockMoveReason.ServiceUsage => "🔧 İş emri satışı",
         StockMoveReason.Receipt => "📥 Manuel alım",
         StockMoveReason.Adjustment => "➖ Elle çıkış",
         StockMoveReason.Count => "🔢 Sayım düzeltme",

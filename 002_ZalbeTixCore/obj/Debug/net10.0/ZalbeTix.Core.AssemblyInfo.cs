@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("ZalbeTix.Core")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+f0362503b0c8ec66a119d41651036140765dfdb0")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+3155a089d35bff4a90670db588bf67a7967fa74d")]
 [assembly: System.Reflection.AssemblyProductAttribute("ZalbeTix.Core")]
 [assembly: System.Reflection.AssemblyTitleAttribute("ZalbeTix.Core")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
