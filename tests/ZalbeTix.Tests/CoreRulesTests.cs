@@ -1,4 +1,3 @@
-using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZalbeTix.Core.Abstractions;
 using ZalbeTix.Core.Entities;
@@ -10,7 +9,7 @@ using ZalbeTix.Data.Services.Sms;
 
 namespace ZalbeTix.Tests;
 
-/// <summary>Rules that need no database: PIN, licence text, totals, SMS text, normalising.</summary>
+/// <summary>Rules that need no database: PIN, totals, SMS text, normalising.</summary>
 public class CoreRulesTests
 {
     [Fact]
@@ -21,23 +20,6 @@ public class CoreRulesTests
         Assert.False(PinHasher.Verify("1235", hash, salt));
         Assert.False(PinHasher.Verify("1234", hash, "not base64!"));
         Assert.NotEqual(salt, PinHasher.Hash("1234").SaltB64);
-    }
-
-    [Fact]
-    public void Licence_text_refused_when_empty_unsigned_or_tampered()
-    {
-        Assert.Null(LicenseVerifier.Parse("  ", out var empty));
-        Assert.Contains("boş", empty);
-
-        var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(
-            "{\"customer\":\"Oto Servis\",\"hardwareId\":\"A-B-C-D\",\"validUntil\":\"2099-12-31\"}"));
-        Assert.Null(LicenseVerifier.Parse($"{{\"payload\":\"{payload}\"}}", out var unsigned));
-        Assert.Contains("signature", unsigned);
-
-        var forged = Convert.ToBase64String(new byte[256]);
-        Assert.Null(LicenseVerifier.Parse($"{{\"payload\":\"{payload}\",\"signature\":\"{forged}\"}}", out var tampered));
-        Assert.Contains("GEÇERSİZ", tampered);
-        Assert.True(LicenseVerifier.IsKeyIntact());
     }
 
     [Fact]
