@@ -197,7 +197,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
             var api = await UseApiOpsAsync();
             var dlg = new InvoiceCancelDialog(
                 t.InvoiceTypeLabel, t.InvoiceNo ?? t.InvoiceUuid, t.InvoiceType == (byte)1,
-                $"#{t.ServiceNo} · {t.Plate} · {t.CustomerName}", apiMode: api);
+                $"#{t.ServiceNo} · {t.Plate} · {t.CustomerName}", viaApi: api);
             if (dlg.ShowDialog() != true) return false;
 
             // 1) API varsa entegratörden/GİB'den iptal; yoksa sadece programda işaretle.
@@ -240,7 +240,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
             // LOCAL- kayıtlar API'ye gidemez → yalnız programda iptal et.
             var api = await UseApiOpsAsync() && !inv.Uuid.StartsWith("LOCAL-", StringComparison.Ordinal);
             var dlg = new InvoiceCancelDialog(inv.TypeLabel, inv.InvoiceNo ?? inv.Uuid, inv.InvoiceType == (byte)1,
-                inv.KindLabel + " · " + inv.CounterpartyName, apiMode: api);
+                inv.KindLabel + " · " + inv.CounterpartyName, viaApi: api);
             if (dlg.ShowDialog() != true) return false;
 
             bool ok; string msg;
@@ -411,7 +411,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
             var pick = new InvoiceReturnDialog(
                 "Tedarikçiye iade faturası — " + invoice.SupplierName,
                 $"Alış faturası {invoice.InvoiceNo} · {invoice.IssueDate:dd.MM.yyyy} · {invoice.PayableAmount:#,##0.00} ₺ · VKN {invoice.SupplierTaxNo}",
-                rows, checkLabel: "İade edilen adetler stoktan DÜŞSÜN");
+                rows, stockLabel: "İade edilen adetler stoktan DÜŞSÜN");
             if (pick.ShowDialog() != true || pick.Selected.Count == 0) return false;
 
             var req = new InvoiceIssueRequest

@@ -94,8 +94,7 @@ public sealed class UpdateCheckService : BackgroundService
                 if (MessageDialog.Confirm(
                         "🆙 Yeni Sürüm Hazır",
                         $"Yeni sürüm {latest} indirildi, kurulmaya hazır.\nUygulama kapanıp yeniden açılacak. Açık iş varsa kaydedin.",
-                        "⬇ Şimdi Güncelle",
-                        isSuccess: false))
+                        "⬇ Şimdi Güncelle"))
                 {
                     TriggerUpdateRestart(root);
                 }

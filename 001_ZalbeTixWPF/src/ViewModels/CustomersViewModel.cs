@@ -119,9 +119,9 @@ public partial class CustomersViewModel : ViewModelBase, INavigatedTo
         if (c is null || !CanManage) return;
         if (c.HasDebt &&
             !MessageDialog.Confirm("Borçlu müşteri",
-                $"{c.Name} müşterisinin {c.Balance:#,##0.##} ₺ açık borcu var. Yine de pasife alınsın mı?", yesText: "Pasife Al", destructive: true))
+                $"{c.Name} müşterisinin {c.Balance:#,##0.##} ₺ açık borcu var. Yine de pasife alınsın mı?", okText: "Pasife Al", danger: true))
             return;
-        if (!MessageDialog.Confirm("Müşteriyi Pasife Al", c.Name + " listeden kaldırılsın mı? (fişleri korunur)", yesText: "Pasife Al", destructive: true)) return;
+        if (!MessageDialog.Confirm("Müşteriyi Pasife Al", c.Name + " listeden kaldırılsın mı? (fişleri korunur)", okText: "Pasife Al", danger: true)) return;
         try
         {
             await _customers.DeactivateAsync(c.Id);
@@ -169,7 +169,7 @@ public partial class CustomersViewModel : ViewModelBase, INavigatedTo
         try
         {
             var dlg = new CustomerDetailDialog(c, _customers, _tickets, _settings, _invoiceFlow,
-                openExisting: id => _nav.NavigateTo(_editorFactory(id, null)))
+                openTicket: id => _nav.NavigateTo(_editorFactory(id, null)))
             {
                 OpenNew = () => _nav.NavigateTo(_editorFactory(null, c.Id))
             };

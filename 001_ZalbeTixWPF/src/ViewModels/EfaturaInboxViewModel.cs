@@ -148,7 +148,7 @@ public partial class EfaturaInboxViewModel : ViewModelBase, INavigatedTo
         _suppressLoad = true;
         SelectedRange = Ranges[4];                 // Son 30 Gün varsayılan
         var rng = Ranges[4].Resolve();
-        StartDate = rng.Start; EndDate = rng.End;
+        StartDate = rng.From; EndDate = rng.To;
         _suppressLoad = false;
     }
 
@@ -298,7 +298,7 @@ public partial class EfaturaInboxViewModel : ViewModelBase, INavigatedTo
     partial void OnSelectedRangeChanged(InboxRange? value)
     {
         if (value is null || _suppressLoad) return;
-        var rng = value.Resolve(); var s = rng.Start; var e = rng.End;
+        var rng = value.Resolve(); var s = rng.From; var e = rng.To;
         // Both dates are set while the flag is up, so neither date handler clears the preset or
         // starts its own load. The one load below uses both new dates.
         _suppressLoad = true; StartDate = s; EndDate = e; _suppressLoad = false;

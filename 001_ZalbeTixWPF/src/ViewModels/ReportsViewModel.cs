@@ -145,8 +145,8 @@ public partial class ReportsViewModel : ViewModelBase, INavigatedTo
     private void SetRange(DateTime f, DateTime t)
     {
         _fromDate = f;
-        OnPropertyChanged(nameof(FromDate)); // yükleme yalnızca ToDate değişiminde tetiklenir
-        ToDate = t;
+        OnPropertyChanged(nameof(FromDate)); // tek yükleme: ToDate değişirse onun kancası, değişmezse burada
+        if (ToDate == t) _ = LoadAsync(); else ToDate = t;
     }
 
     [RelayCommand] private Task Refresh() => LoadAsync();

@@ -83,7 +83,7 @@ public partial class SuppliersViewModel : ViewModelBase, INavigatedTo
     private async Task AddAsync()
     {
         if (!CanManage) return;
-        var dlg = new SupplierEditDialog(_suppliers, null, suggestedName: SearchTerm);
+        var dlg = new SupplierEditDialog(_suppliers, null, prefill: SearchTerm);
         if (dlg.ShowDialog() == true) await LoadAsync();
     }
 

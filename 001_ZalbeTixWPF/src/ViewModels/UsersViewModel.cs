@@ -95,7 +95,7 @@ public partial class UsersViewModel : ViewModelBase, INavigatedTo
     [RelayCommand] private async Task DeleteRoleAsync(Role? r)
     {
         if (r is null || r.IsSystem) return;
-        if (!MessageDialog.Confirm("Rolü Sil", $"'{r.Name}' rolü silinsin mi?", "Sil", destructive: true)) return;
+        if (!MessageDialog.Confirm("Rolü Sil", $"'{r.Name}' rolü silinsin mi?", "Sil", danger: true)) return;
         try
         {
             var ok = await _users.DeleteRoleAsync(r.Id);

@@ -104,7 +104,7 @@ public partial class CustomerDetailDialog : DialogBase
             var r = await _tickets.AddCustomerPaymentAsync(_c.Id, dlg.Amount, dlg.Method, dlg.Note, CurrentSession.UserIdOrNull);
             // Each returned entry is one ticket the payment was applied to, e.g. "#12 150 ₺, #15
             // 50 ₺".
-            MsgText.Text = $"✓ {dlg.Amount:#,##0.##} ₺ tahsil edildi → " + string.Join(", ", r.Select(p => $"#{p.TicketId} {p.Applied:#,##0.##} ₺"));
+            MsgText.Text = $"✓ {dlg.Amount:#,##0.##} ₺ tahsil edildi → " + string.Join(", ", r.Select(p => $"#{p.ServiceNo} {p.Amount:#,##0.##} ₺"));
             Changed = true; // Müşteriler kartının tekrar yüklenmesi için işaretle
             // Reloading refreshes the balance and the button state after the payment.
             await LoadAsync();

@@ -193,8 +193,8 @@ public partial class FreeLineDialog : DialogBase
             PriceBox.Text = DecimalInput.Format(s.LastUnitPrice);
         if (string.IsNullOrWhiteSpace(CostBox.Text) && s.LastCost > 0)
             CostBox.Text = DecimalInput.Format(s.LastCost);
-        KindLabor.IsChecked = s.Kind == ServiceItemKind.Labor;
-        KindPart.IsChecked = s.Kind != ServiceItemKind.Labor;
+        KindLabor.IsChecked = s.Kind == (byte)ServiceItemKind.Labor;
+        KindPart.IsChecked = s.Kind != (byte)ServiceItemKind.Labor;
         _suppressSuggest = false;
         SugPopup.IsOpen = false;
         // Focus jumps to the price, the field most often changed after choosing a suggestion.

@@ -176,7 +176,7 @@ namespace ZalbeTix.WPF.Views.Dialogs
             var draft = DraftCheck.IsChecked == true;
             if (!MessageDialog.Confirm(draft ? "Taslak Gönder" : "Faturayı Kes", $"{_req.CustomerName}\n{GrossText.Text}\n\n" +
                 (draft ? "Entegratörde TASLAK oluşturulacak." : "GERÇEK fatura kesilecek; bu işlem geri alınamaz."),
-                draft ? "Taslak Gönder" : "Faturayı Kes", destructive: !draft))
+                draft ? "Taslak Gönder" : "Faturayı Kes", danger: !draft))
                 return;
 
             SetBusy(true, "Gönderiliyor…");

@@ -16,7 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ZalbeTix.Core.Abstractions;
 using ZalbeTix.Core.Entities;
-using ZalbeTix.Core.Models;
 using ZalbeTix.WPF.Helpers;
 using ZalbeTix.WPF.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -99,7 +98,7 @@ public partial class StockCountDialog : DialogBase
     {
         try
         {
-            var items = await _catalog.ListAsync(null, ServiceItemKind.Part, activeOnly: false, take: 5000);
+            var items = await _catalog.ListAsync(null, ServiceItemKind.Part, includeInactive: true, top: 5000);
             var onHand = await _stock.GetOnHandMapAsync(items.Select(i => i.Id));
             _all.Clear();
             foreach (var it in items.OrderBy(i => i.Name))

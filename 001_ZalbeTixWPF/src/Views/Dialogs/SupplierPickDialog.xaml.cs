@@ -63,7 +63,7 @@ public partial class SupplierPickDialog : DialogBase
             // during this delay, and only the third queries the service.
             await Task.Delay(200, cts.Token);
             var data = await _suppliers.ListAsync(
-                string.IsNullOrWhiteSpace(term) ? null : term.Trim(), limit: 300);
+                string.IsNullOrWhiteSpace(term) ? null : term.Trim(), top: 300);
             // ListAsync is not given the token, so a search cancelled while its query runs is
             // caught here. Its result is dropped instead of overwriting newer results.
             if (cts.IsCancellationRequested) return;
