@@ -60,7 +60,8 @@ public sealed class Session : IDisposable
     {
         var b = new NpgsqlConnectionStringBuilder(options.PgConnectionString)
         {
-            Database = pgDatabase, ConnectionIdleLifetime = 10, ConnectionPruningInterval = 2
+            Database = pgDatabase, ConnectionIdleLifetime = 10, ConnectionPruningInterval = 2,
+            Options = "-c synchronous_commit=off" // a stand-in: no disk flush on every autocommitted statement
         };
         var conn = new NpgsqlConnection(b.ConnectionString);
         conn.Open();
