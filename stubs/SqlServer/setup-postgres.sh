@@ -26,5 +26,9 @@ if [ "$(runuser -u postgres -- psql -qtAc "SELECT 1 FROM pg_roles WHERE rolname 
   runuser -u postgres -- psql -qc "CREATE ROLE zalbetix WITH SUPERUSER LOGIN PASSWORD 'zalbetix'"
 fi
 
+# databases left by earlier test runs (the tests make one per job, named zt_...)
+runuser -u postgres -- psql -qtAc "SELECT format('DROP DATABASE %I;', datname) FROM pg_database WHERE datname LIKE 'zt\_%'" \
+  | runuser -u postgres -- psql -q >/dev/null
+
 PGPASSWORD=zalbetix psql -h 127.0.0.1 -U zalbetix -d postgres -qtAc "SELECT 1" >/dev/null
 echo "postgres ready on 127.0.0.1:5432 (role zalbetix)"
