@@ -273,7 +273,7 @@ public sealed class HizliStandIn
                 Math.Round(total * rate / 100m, 2)));
         }
         if (r["IsPreview"]?.GetValue<bool>() == true)
-            return new { IsSucceeded = true, Message = "", HtmlContent = Html(d, S(party?["TaxNo"])) };
+            return new { IsSucceeded = true, Message = "", HtmlContent = Html(d, S(party?["TaxNo"]), Arr(inv?["Notes"]).Select(n => S(n))) };
         if (d.AppType != 1 && d.AppType != 3) return new { IsSucceeded = false, Message = "AppType 1 (e-Fatura) ya da 3 (e-Arşiv) olmalı." };
         if (d.Lines.Count == 0) return new { IsSucceeded = false, Message = "Fatura satırı yok." };
         lock (_lock)
@@ -299,7 +299,7 @@ public sealed class HizliStandIn
         return $"{prefix}{year}{_sequences[key]:D9}";
     }
 
-    private static string Html(Doc d, string senderTax)
+    private static string Html(Doc d, string senderTax, IEnumerable<string> notes)
     {
         static string E(string? s) => WebUtility.HtmlEncode(s ?? "");
         static string N(decimal v) => v.ToString("N2", CultureInfo.GetCultureInfo("tr-TR"));
@@ -312,7 +312,9 @@ public sealed class HizliStandIn
         foreach (var l in d.Lines)
             sb.Append($"<tr><td>{l.Id}</td><td>{E(l.Name)}</td><td>{l.Quantity}</td><td>{E(l.Unit)}</td><td>{N(l.UnitPrice)}</td><td>{l.VatRate}</td><td>{N(l.VatAmount)}</td><td>{N(l.Total)}</td></tr>");
         sb.Append($"</table><p>Mal/Hizmet Toplamı: {N(d.Payable - d.VatTotal)} {E(d.Currency)}<br>KDV: {N(d.VatTotal)} {E(d.Currency)}<br>");
-        sb.Append($"<b>Ödenecek Tutar: {N(d.Payable)} {E(d.Currency)}</b></p></body></html>");
+        sb.Append($"<b>Ödenecek Tutar: {N(d.Payable)} {E(d.Currency)}</b></p>");
+        foreach (var n in notes) sb.Append($"<p>Not: {E(n)}</p>");
+        sb.Append("</body></html>");
         return sb.ToString();
     }
 
