@@ -33,7 +33,7 @@ public static class QuotePrint
         {
             new PrintColumn("#", 28, System.Windows.TextAlignment.Right),
             new PrintColumn("T\u00fcr", 60),
-            new PrintColumn("A\u00e7\u0131klama", 1, wrap: true),
+            new PrintColumn("A\u00e7\u0131klama", 1, widthIsStar: true, wrap: true),
             new PrintColumn("Adet", 55, System.Windows.TextAlignment.Right),
             new PrintColumn("Birim \u20ba", 90, System.Windows.TextAlignment.Right),
             new PrintColumn("Tutar \u20ba", 100, System.Windows.TextAlignment.Right),

@@ -18,14 +18,14 @@ public sealed class PrintColumn
     public string Header { get; }
     public double Width { get; }
     public TextAlignment Alignment { get; }
-    /// <summary>Yıldız sütunu kalan genişliği paylaşır; 1 ve altı genişlik de yıldız sayılır.</summary>
+    /// <summary>Yıldız sütunu kalan genişliği paylaşır.</summary>
     public bool WidthIsStar { get; }
     public bool Wrap { get; }
 
     public PrintColumn(string header, double width, TextAlignment alignment = TextAlignment.Left,
         bool widthIsStar = false, bool wrap = false)
     {
-        Header = header; Width = width; Alignment = alignment; WidthIsStar = widthIsStar || width <= 1; Wrap = wrap;
+        Header = header; Width = width; Alignment = alignment; WidthIsStar = widthIsStar; Wrap = wrap;
     }
 }
 
