@@ -124,43 +124,31 @@ public partial class App : Application
         var nav = host.Services.GetRequiredService<INavigationService>();
         var log = host.Services.GetRequiredService<ILogger<App>>();
 
-        // Veritabanı (yoksa oluştur) + şema.
+        // Veritabanı (yoksa oluştur) + şema. Oluşturma hatası son değil: SQL Server geç açılabilir, yükseltici bekler.
         bool dbOk = false;
-        try
-        {
-            if (string.IsNullOrWhiteSpace(cs))
-                SchemaError = "SQL bağlantısı ayarlanmamış.";
-            else
-            {
-                var (ok, msg) = await DatabaseBootstrap.EnsureDatabaseAsync(cs);
-                if (!ok) SchemaError = msg;
-                else
-                {
-                    var upgrader = host.Services.GetRequiredService<LocalSchemaUpgrader>();
-                    dbOk = await upgrader.EnsureSchemaAsync();
-                    if (!dbOk) SchemaError = upgrader.LastError ?? "Veritabanı şeması hazırlanamadı.";
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            log.LogWarning(ex, "Veritabanı hazırlanamadı");
-            SchemaError = ex.Message;
-        }
-
-        if (!dbOk)
-        {
-            nav.NavigateTo<ConnectionSettingsViewModel>();
-        }
+        if (string.IsNullOrWhiteSpace(cs))
+            SchemaError = "SQL bağlantısı ayarlanmamış.";
         else
         {
-            // Lisans denetimi: izin yoksa ya da doğrulama anahtarı bozuksa lisans ekranı.
-            var license = host.Services.GetRequiredService<ILicenseService>();
-            if (license.Check().IsAllowed && LicenseVerifier.IsKeyIntact())
-                nav.NavigateTo<LoginViewModel>();
-            else
-                nav.NavigateTo<LicenseViewModel>();
+            string? bootError;
+            try { var (ok, msg) = await DatabaseBootstrap.EnsureDatabaseAsync(cs); bootError = ok ? null : msg; }
+            catch (Exception ex) { bootError = ex.Message; }
+            if (bootError != null) log.LogWarning("Veritabanı oluşturulamadı: {Error}", bootError);
+
+            var upgrader = host.Services.GetRequiredService<LocalSchemaUpgrader>();
+            dbOk = await upgrader.EnsureSchemaAsync();
+            if (!dbOk) SchemaError = (upgrader.LastError ?? "Veritabanı şeması hazırlanamadı.")
+                                     + (bootError is null ? "" : " (" + bootError + ")");
         }
+
+        // Lisans denetimi önce: izin yoksa ya da doğrulama anahtarı bozuksa, veritabanı ne olursa olsun lisans ekranı.
+        var license = host.Services.GetRequiredService<ILicenseService>();
+        if (!(license.Check().IsAllowed && LicenseVerifier.IsKeyIntact()))
+            nav.NavigateTo<LicenseViewModel>();
+        else if (!dbOk)
+            nav.NavigateTo<ConnectionSettingsViewModel>();
+        else
+            nav.NavigateTo<LoginViewModel>();
         StartupCompleted = true;
     }
 
