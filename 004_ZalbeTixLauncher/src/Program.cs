@@ -1,13 +1,18 @@
 /*
  * Launcher entry point. Sits in the install root; the program lives in root\app. Shows the splash,
  * installs a ready update from root\pending (same readiness test and version rule as the
- * program's UpdateCheckService), then starts app\ZalbeTix.WPF.exe and closes. If the program
- * cannot be started the splash says why for a few seconds. Each status line also goes to the console.
+ * program's UpdateCheckService), then starts app\ZalbeTix.WPF.exe. Afterwards, started or not, it reads
+ * launcher.json "UpdateUrl" as UpdateCheckService does and, if the manifest there names a newer version,
+ * downloads manifest.sig and v{version}.zip from the same root into pending (manifest.json written last,
+ * so a half-finished download never looks ready), then closes. If the program cannot be started the
+ * splash says why for a few seconds. Each status line also goes to the console.
  */
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -16,6 +21,8 @@ namespace ZalbeTix.Launcher
 {
     internal static class Program
     {
+        private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+
         [STAThread]
         private static void Main()
         {
@@ -24,6 +31,7 @@ namespace ZalbeTix.Launcher
             splash.Shown += async (_, __) =>
             {
                 var error = await Task.Run(() => Run(splash));
+                await Task.Run(() => Download(splash));
                 if (error != null)
                 {
                     Report(splash, error);
@@ -39,10 +47,9 @@ namespace ZalbeTix.Launcher
         {
             try
             {
-                var root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-                var appDir = Path.Combine(root, "app");
-                var pendingDir = Path.Combine(root, "pending");
-                var versionFile = Path.Combine(root, "version.txt");
+                var appDir = Path.Combine(Root, "app");
+                var pendingDir = Path.Combine(Root, "pending");
+                var versionFile = Path.Combine(Root, "version.txt");
 
                 Report(splash, "Güncelleme denetleniyor...");
                 var current = ReadText(versionFile);
@@ -50,7 +57,7 @@ namespace ZalbeTix.Launcher
                     @"""version""\s*:\s*""([^""]+)""");
                 var latest = vMatch.Groups[1].Value;
                 if (vMatch.Success && !string.IsNullOrWhiteSpace(current) && IsNewer(latest, current)
-                    && IsPendingReady(root, latest))
+                    && IsPendingReady(Root, latest))
                 {
                     Report(splash, $"Sürüm {latest} kuruluyor...");
                     using (var zip = ZipFile.OpenRead(Path.Combine(pendingDir, $"v{latest}.zip")))
@@ -74,6 +81,38 @@ namespace ZalbeTix.Launcher
             catch (Exception ex)
             {
                 return "Program başlatılamadı: " + ex.Message;
+            }
+        }
+
+        /// <summary>UpdateUrl'deki manifest daha yeni bir sürüm gösteriyorsa paketi pending\ altına indirir.</summary>
+        private static void Download(SplashForm splash)
+        {
+            try
+            {
+                var current = ReadText(Path.Combine(Root, "version.txt"));
+                var urlMatch = Regex.Match(ReadText(Path.Combine(Root, "launcher.json")) ?? "",
+                    @"""UpdateUrl""\s*:\s*""([^""]*)""");
+                if (string.IsNullOrWhiteSpace(current) || string.IsNullOrWhiteSpace(urlMatch.Groups[1].Value)) return;
+                var url = urlMatch.Groups[1].Value.TrimEnd('/');
+                if (!url.EndsWith("manifest", StringComparison.OrdinalIgnoreCase)) url += "/manifest";
+                using (var web = new WebClient())
+                {
+                    var manifest = web.DownloadData(url);
+                    var vMatch = Regex.Match(Encoding.UTF8.GetString(manifest), @"""version""\s*:\s*""([^""]+)""");
+                    var latest = vMatch.Groups[1].Value;
+                    if (!vMatch.Success || !IsNewer(latest, current)) return;
+                    Report(splash, $"Sürüm {latest} indiriliyor...");
+                    var sig = web.DownloadData(new Uri(new Uri(url), "manifest.sig"));
+                    var zip = web.DownloadData(new Uri(new Uri(url), $"v{latest}.zip"));
+                    var pendingDir = Directory.CreateDirectory(Path.Combine(Root, "pending")).FullName;
+                    File.WriteAllBytes(Path.Combine(pendingDir, $"v{latest}.zip"), zip);
+                    File.WriteAllBytes(Path.Combine(pendingDir, "manifest.sig"), sig);
+                    File.WriteAllBytes(Path.Combine(pendingDir, "manifest.json"), manifest);
+                }
+            }
+            catch (Exception ex)
+            {
+                Report(splash, "Güncelleme indirilemedi: " + ex.Message);
             }
         }
 
