@@ -1,7 +1,10 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
+using ZalbeTix.Core.Abstractions;
 using ZalbeTix.Core.Entities;
+using ZalbeTix.Data;
 using ZalbeTix.Data.Services;
+using ZalbeTix.Data.Services.Sms;
 
 namespace ZalbeTix.Tests;
 
@@ -11,7 +14,7 @@ public sealed class QuoteServiceTests
     private readonly SqlStandIn _db;
     public QuoteServiceTests(SqlStandIn db) => _db = db;
 
-    private sealed record Db(QuoteService Quotes, ServiceTicketService Tickets, StockService Stock, CatalogService Catalog, CustomerService Customers);
+    private sealed record Db(QuoteService Quotes, ServiceTicketService Tickets, StockService Stock, CatalogService Catalog, CustomerService Customers, SqlConnectionFactory F);
 
     // Servisler programdaki gibi bağlanır.
     private async Task<Db> NewAsync()
@@ -19,7 +22,7 @@ public sealed class QuoteServiceTests
         var f = await _db.NewDatabaseAsync();
         var stock = new StockService(f);
         var tickets = new ServiceTicketService(f, stock, new FollowUpService(f, new AppSettingsService(f)), NullLogger<ServiceTicketService>.Instance);
-        return new Db(new QuoteService(f, tickets, NullLogger<QuoteService>.Instance), tickets, stock, new CatalogService(f), new CustomerService(f));
+        return new Db(new QuoteService(f, tickets, NullLogger<QuoteService>.Instance), tickets, stock, new CatalogService(f), new CustomerService(f), f);
     }
 
     // 2 × 250 parça + 400 işçilik = 900, iskonto 50 → 850, KDV %20 dahil 141,67, maliyet 300.
@@ -135,6 +138,34 @@ public sealed class QuoteServiceTests
         var q = (await s.Quotes.GetByIdAsync(id))!;
         Assert.Equal((QuoteStatus.Converted, ticketId, t.ServiceNo), (q.Status, q.ServiceTicketId, q.ServiceNo));
         await Assert.ThrowsAsync<InvalidOperationException>(() => s.Quotes.ConvertToTicketAsync(id, 1));
+    }
+
+    // Teklifler ekranı: "📨 SMS" teklif şablonuyla gönderir ve günlüğe teklifle yazar; "📞 Takip" teklife bağlı takip planlar.
+    [Fact]
+    public async Task Quote_sms_is_logged_with_the_quote_and_a_quote_follow_up_sends_its_number()
+    {
+        var s = await NewAsync();
+        var settings = new AppSettingsService(s.F);
+        var sms = new SmsService(s.F, settings, NullLogger<SmsService>.Instance);
+        await settings.SetAsync("Sms.Enabled", "True");
+        int customerId = await s.Customers.SaveAsync(new Customer { Name = "Ayşe Kara", Phone = "0532 000 11 22" });
+        await s.Quotes.CreateAsync(Sample(customerId: customerId));
+        var q = Assert.Single(await s.Quotes.ListAsync());
+
+        var text = sms.Render((await settings.GetAsync("Sms.QuoteTemplate"))!, new SmsTemplateData
+            { CustomerName = q.DisplayCustomer, Vehicle = q.VehicleLabel, QuoteNo = q.QuoteNo, Amount = q.Total });
+        Assert.True((await sms.SendAsync(q.DisplayPhone, text, new SmsRef(q.CustomerId, null, null, q.Id), 1)).Ok);
+        var log = Assert.Single(await sms.ListAsync());
+        Assert.Equal(q.Id, log.QuoteId);
+        Assert.Contains(q.QuoteNo + " nolu", log.Text);
+        Assert.Contains("850,00 TL", log.Text);
+
+        var fu = new FollowUpService(s.F, settings);
+        await fu.SaveAsync(new CustomerFollowUp { CustomerId = customerId, QuoteId = q.Id, Kind = FollowUpKind.Quote,
+            Title = "Teklif takibi", DueAt = DateTime.UtcNow.AddDays(1), SmsText = "{teklifno} nolu teklifiniz" });
+        var planned = Assert.Single(await fu.ListAsync(FollowUpFilter.All));
+        Assert.Equal((q.Id, q.QuoteNo), (planned.QuoteId, planned.QuoteNo));
+        Assert.Equal(q.QuoteNo + " nolu teklifiniz", sms.Render(planned.SmsText!, new SmsTemplateData { QuoteNo = planned.QuoteNo }));
     }
 
     [Fact]

@@ -22,7 +22,7 @@ public sealed record QuoteStatusFilter(string Label, QuoteStatus? Status)
 
 /// <summary>
 /// Teklif &amp; Sipariş ekranı — liste, yeni/düzenle (QuoteEditorDialog), yazdır, iş emrine çevir,
-/// durum değiştir, sil. Değiştiren işlemler ManageQuotes yetkisi ister.
+/// durum değiştir, SMS gönder, takip planla, sil. Değiştiren işlemler ManageQuotes yetkisi ister.
 /// </summary>
 public partial class QuotesViewModel : ViewModelBase, INavigatedTo
 {
@@ -31,6 +31,8 @@ public partial class QuotesViewModel : ViewModelBase, INavigatedTo
     private readonly ICatalogService _catalog;
     private readonly IServiceTicketService _tickets;
     private readonly IAppSettingsService _settings;
+    private readonly ISmsService _sms;
+    private readonly IFollowUpService _followUps;
     private readonly INavigationService _nav;
     private readonly Func<int?, int?, ServiceTicketEditorViewModel> _editorFactory;
     private readonly ILogger<QuotesViewModel> _logger;
@@ -77,6 +79,8 @@ public partial class QuotesViewModel : ViewModelBase, INavigatedTo
         ICatalogService catalog,
         IServiceTicketService tickets,
         IAppSettingsService settings,
+        ISmsService sms,
+        IFollowUpService followUps,
         INavigationService nav,
         Func<int?, int?, ServiceTicketEditorViewModel> editorFactory,
         ILogger<QuotesViewModel> logger)
@@ -86,6 +90,8 @@ public partial class QuotesViewModel : ViewModelBase, INavigatedTo
         _catalog = catalog;
         _tickets = tickets;
         _settings = settings;
+        _sms = sms;
+        _followUps = followUps;
         _nav = nav;
         _editorFactory = editorFactory;
         _logger = logger;
@@ -216,6 +222,61 @@ public partial class QuotesViewModel : ViewModelBase, INavigatedTo
             _logger.LogError(ex, "Teklif durumu");
             StatusMessage = "Hata: " + ex.Message;
         }
+    }
+
+    /// <summary>Seçili kayıt için müşteriye teklif SMS'i (Ayarlar → SMS → Teklif şablonu); taslaksa "İletildi" olur.</summary>
+    [RelayCommand]
+    private async Task SendSmsAsync()
+    {
+        var q = SelectedQuote;
+        if (q is null) { StatusMessage = "Listeden bir kayıt seçin."; return; }
+        if (!CanManage) { StatusMessage = "Yetkiniz yok (Teklif & Sipariş)."; return; }
+        try
+        {
+            var cfg = await _sms.GetConfigAsync();
+            var template = await _settings.GetAsync("Sms.QuoteTemplate")
+                           ?? "Sayın {musteri}, {arac} için {teklifno} nolu teklifimiz hazır. Toplam: {tutar} TL. Bilgi için bizi arayabilirsiniz. {isletme}";
+            var text = _sms.Render(template, new SmsTemplateData
+            {
+                CustomerName = q.DisplayCustomer, Plate = q.Plate, Vehicle = q.VehicleLabel,
+                BusinessName = cfg.BusinessName, Date = DateTime.Today, QuoteNo = q.QuoteNo, Amount = q.Total
+            });
+            if (!MessageDialog.Confirm("Müşteriye SMS", $"{q.DisplayCustomer} · {q.DisplayPhone}\n\n{text}\n\nSMS gönderilsin mi?", "📨 Gönder")) return;
+            var res = await _sms.SendAsync(q.DisplayPhone, text, new SmsRef(q.CustomerId, null, null, q.Id), CurrentSession.UserIdOrNull);
+            StatusMessage = (res.Ok ? "✓ " : "⚠ ") + res.Message;
+            if (!res.Ok) { MessageDialog.Error("SMS gönderilemedi", res.Message); return; }
+            if (q.Status == QuoteStatus.Draft)
+            {
+                await _quotes.SetStatusAsync(q.Id, QuoteStatus.Sent, CurrentSession.UserIdOrNull);
+                await LoadAsync();
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Teklif SMS");
+            StatusMessage = "SMS hatası: " + ex.Message;
+        }
+    }
+
+    /// <summary>Seçili kaydın müşterisi için teklif/sipariş takibi planlar (📞 Müşteri Takip).</summary>
+    [RelayCommand]
+    private void FollowUp()
+    {
+        var q = SelectedQuote;
+        if (q is null) { StatusMessage = "Listeden bir kayıt seçin."; return; }
+        if (!CurrentSession.HasPermission("ManageFollowUps")) { StatusMessage = "Yetkiniz yok (Müşteri takip)."; return; }
+        if (q.CustomerId is not int customerId) { StatusMessage = q.QuoteNo + ": kayıtlı müşteri yok; takip planlanamaz."; return; }
+        var f = new CustomerFollowUp
+        {
+            CustomerId = customerId, CustomerName = q.DisplayCustomer, CustomerPhone = q.DisplayPhone, Plate = q.Plate,
+            QuoteId = q.Id, QuoteNo = q.QuoteNo, Kind = q.Kind == QuoteKind.Order ? FollowUpKind.Order : FollowUpKind.Quote,
+            DueAt = DateTime.Today.AddDays(1).AddHours(10).ToUniversalTime(),
+            SendSms = false
+        };
+        var dlg = new FollowUpEditDialog(_followUps, _customers, _sms, _settings, f,
+            subtitle: q.KindLabel + " " + q.QuoteNo + " · " + q.DisplayCustomer);
+        if (dlg.ShowDialog() == true)
+            StatusMessage = "✓ Takip planlandı (📞 Müşteri Takip)";
     }
 
     [RelayCommand]
