@@ -231,6 +231,7 @@ public partial class SettingsViewModel : ViewModelBase, INavigatedTo
             {
                 await _settings.SetAsync("Sms.Password", SmsPassword.Trim());
                 SmsPasswordSet = true;
+                SmsPassword = "";                // kaydedildi; kutu boşalır, test kayıtlı şifreyle yapılır
             }
             await _settings.SetAsync("Sms.Header", SmsHeader.Trim());
             await _settings.SetAsync("Sms.ReminderTemplate", SmsReminderTemplate.Trim());
