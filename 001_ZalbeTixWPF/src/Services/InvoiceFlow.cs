@@ -349,9 +349,9 @@ public sealed class InvoiceFlow : IInvoiceFlow
             // Taslakta iade henüz kesilmedi (muhasebe onaylayınca) → sayaçlar şimdi değiştirilmez.
             if (!wasDraft) await _tickets.SetReturnInvoiceAsync(t.Id, r0.Uuid ?? "", r0.InvoiceNo, r0.Gross);
 
-            // Stok iadesi seçiliyse parça satırlarının iade adedi stoğa geri.
+            // Stok iadesi seçiliyse parça satırlarının iade adedi stoğa geri (taslakta henüz kesilmedi → yapılmaz).
             int stockIn = 0;
-            if (pick.ReturnToStock)
+            if (pick.ReturnToStock && !wasDraft)
             {
                 foreach (var r in pick.Selected.Where(x => x.IsPart && x.CatalogItemId > 0))
                 {

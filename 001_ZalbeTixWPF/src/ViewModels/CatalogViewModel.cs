@@ -21,6 +21,7 @@ public partial class CatalogViewModel : ViewModelBase, INavigatedTo
 	private readonly ISupplierService _suppliers;
 	private readonly INavigationService _nav;
 	private readonly ILogger<CatalogViewModel> _logger;
+	private int _loadSeq;
 
 	public bool CanViewCost => CurrentSession.CanViewCost;
 	public ObservableCollection<CatalogItem> Items { get; } = new();
@@ -63,6 +64,7 @@ public partial class CatalogViewModel : ViewModelBase, INavigatedTo
 
 	private async Task LoadAsync()
 	{
+		var seq = ++_loadSeq;
 		IsBusy = true;
 		try
 		{
@@ -82,6 +84,7 @@ public partial class CatalogViewModel : ViewModelBase, INavigatedTo
 			if (OnlyOutOfStock)
 				rows = rows.Where(r => r.Kind == ServiceItemKind.Part && (r.OnHand ?? 0m) <= 0).ToList();
 
+			if (seq != _loadSeq) return;
 			Items.Clear();
 			foreach (var r in rows) Items.Add(r);
 			IsEmpty = Items.Count == 0;
@@ -98,7 +101,7 @@ public partial class CatalogViewModel : ViewModelBase, INavigatedTo
 		}
 		finally
 		{
-			IsBusy = false;
+			if (seq == _loadSeq) IsBusy = false;
 		}
 	}
 

@@ -23,6 +23,7 @@ public partial class CustomersViewModel : ViewModelBase, INavigatedTo
     private readonly IFollowUpService _followUps;
     private readonly ISmsService _sms;
     private readonly ILogger<CustomersViewModel> _logger;
+    private int _loadSeq;
 
     public bool CanManage => CurrentSession.HasPermission("ManageCustomers");
     public bool CanTakePayment => CurrentSession.HasPermission("TakePayment");
@@ -65,10 +66,12 @@ public partial class CustomersViewModel : ViewModelBase, INavigatedTo
 
     private async Task LoadAsync()
     {
+        var seq = ++_loadSeq;
         IsBusy = true;
         try
         {
             var list = await _customers.ListAsync(SearchTerm, 1000, OnlyDebtors);
+            if (seq != _loadSeq) return;
             Customers.Clear();
             foreach (var c in list) Customers.Add(c);
             IsEmpty = Customers.Count == 0;
@@ -87,7 +90,7 @@ public partial class CustomersViewModel : ViewModelBase, INavigatedTo
         }
         finally
         {
-            IsBusy = false;
+            if (seq == _loadSeq) IsBusy = false;
         }
     }
 

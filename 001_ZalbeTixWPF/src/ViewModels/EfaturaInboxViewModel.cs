@@ -155,6 +155,7 @@ public partial class EfaturaInboxViewModel : ViewModelBase, INavigatedTo
     public void OnNavigatedTo() => _ = LoadAsync();
 
     private bool _suppressLoad;
+    private bool _reloadPending;
 
     private async Task<bool> ComputeConfiguredAsync()
     {
@@ -180,7 +181,7 @@ public partial class EfaturaInboxViewModel : ViewModelBase, INavigatedTo
             StatusMessage = "Hızlı e-Fatura bağlantısı ayarlı değil — ⚙ Ayarlar'dan partner anahtarları + WS kullanıcı/şifre girin.";
             return;
         }
-        if (IsBusy) return;
+        if (IsBusy) { _reloadPending = true; return; }   // the running load reloads once it ends
         IsBusy = true; StatusMessage = "Gelen faturalar alınıyor…";
         try
         {
@@ -208,6 +209,7 @@ public partial class EfaturaInboxViewModel : ViewModelBase, INavigatedTo
             StatusMessage = "Faturalar alınamadı: " + ex.Message;
         }
         finally { IsBusy = false; }
+        if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
     }
 
     [RelayCommand]

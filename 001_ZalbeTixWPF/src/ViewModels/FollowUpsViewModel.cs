@@ -20,6 +20,7 @@ public partial class FollowUpsViewModel : ViewModelBase, INavigatedTo
     private readonly Func<int?, int?, ServiceTicketEditorViewModel> _editorFactory;
     private readonly FollowUpScheduler _scheduler;
     private readonly ILogger<FollowUpsViewModel> _logger;
+    private int _loadSeq;
 
     /// <summary>Tamamlanan iş SMS tetik modu seçenekleri (ComboBox).</summary>
     public IReadOnlyList<FollowUpModeOption> ModeOptions => FollowUpModeOption.All;
@@ -93,10 +94,12 @@ public partial class FollowUpsViewModel : ViewModelBase, INavigatedTo
 
     private async Task LoadAsync()
     {
+        var seq = ++_loadSeq;
         IsBusy = true;
         try
         {
             var list = await _followUps.ListAsync(SelectedFilter.Filter, SearchTerm, 500);
+            if (seq != _loadSeq) return;
             Items.Clear();
             foreach (var f in list) Items.Add(f);
             IsEmpty = Items.Count == 0;
@@ -104,7 +107,7 @@ public partial class FollowUpsViewModel : ViewModelBase, INavigatedTo
             TodayCount = today; OverdueCount = overdue;
         }
         catch (Exception ex) { _logger.LogError(ex, "Takipler yüklenemedi"); StatusMessage = "Yükleme hatası: " + ex.Message; }
-        finally { IsBusy = false; }
+        finally { if (seq == _loadSeq) IsBusy = false; }
     }
 
     partial void OnSelectedFilterChanged(FilterOption value) => _ = LoadAsync();
@@ -221,8 +224,7 @@ public partial class FollowUpsViewModel : ViewModelBase, INavigatedTo
     private async Task BackfillAsync()
     {
         if (!CanManage) return;
-        var months = int.TryParse(FollowUpMonthsText.Trim(), out var m) && m >= 1
-            ? m : await _followUps.GetFollowUpMonthsAsync();
+        var months = await _followUps.GetFollowUpMonthsAsync();   // tarama kayıtlı ayarı kullanır
         if (!MessageDialog.Confirm("Biten işleri tara",
             $"Takibi olmayan TAMAMLANDI / TESLİM EDİLDİ işler için hatırlatma oluşturulacak (bitiş + {months} ay).\n" +
             "Süresi çoktan geçmiş olanlar yarına 'arama' olarak düşer, SMS gönderilmez.\n\nDevam edilsin mi?",

@@ -16,6 +16,7 @@ public partial class IssuedInvoicesViewModel : ViewModelBase, INavigatedTo
     private readonly INavigationService _nav;
     private readonly Func<int?, int?, ServiceTicketEditorViewModel> _editorFactory;
     private readonly ILogger<IssuedInvoicesViewModel> _logger;
+    private int _loadSeq;
 
     public IssuedInvoicesViewModel(
         IIssuedInvoiceService ledger, IInvoiceFlow flow,
@@ -41,10 +42,12 @@ public partial class IssuedInvoicesViewModel : ViewModelBase, INavigatedTo
     [RelayCommand]
     private async Task LoadAsync()
     {
+        var seq = ++_loadSeq;
         IsBusy = true;
         try
         {
             var list = await _ledger.ListRecentAsync(SearchTerm, 500);
+            if (seq != _loadSeq) return;
             Items.Clear();
             foreach (var i in list) Items.Add(i);
             IsEmpty = Items.Count == 0;
@@ -61,7 +64,7 @@ public partial class IssuedInvoicesViewModel : ViewModelBase, INavigatedTo
             _logger.LogError(ex, "Faturalar yüklenemedi");
             StatusMessage = "Yükleme hatası: " + ex.Message;
         }
-        finally { IsBusy = false; }
+        finally { if (seq == _loadSeq) IsBusy = false; }
     }
 
     /// <summary>Faturayı iptal et.</summary>

@@ -36,6 +36,7 @@ public partial class QuotesViewModel : ViewModelBase, INavigatedTo
     private readonly INavigationService _nav;
     private readonly Func<int?, int?, ServiceTicketEditorViewModel> _editorFactory;
     private readonly ILogger<QuotesViewModel> _logger;
+    private int _loadSeq;
 
     public bool CanManage => CurrentSession.HasPermission("ManageQuotes");
 
@@ -101,11 +102,13 @@ public partial class QuotesViewModel : ViewModelBase, INavigatedTo
 
     private async Task LoadAsync()
     {
+        var seq = ++_loadSeq;
         IsBusy = true;
         try
         {
             var list = await _quotes.ListAsync(SelectedKind?.Kind, SelectedStatus?.Status, OnlyOpen,
                 string.IsNullOrWhiteSpace(SearchTerm) ? null : SearchTerm.Trim());
+            if (seq != _loadSeq) return;
             Items.Clear();
             foreach (var q in list) Items.Add(q);
             IsEmpty = Items.Count == 0;
@@ -118,7 +121,7 @@ public partial class QuotesViewModel : ViewModelBase, INavigatedTo
         }
         finally
         {
-            IsBusy = false;
+            if (seq == _loadSeq) IsBusy = false;
         }
     }
 

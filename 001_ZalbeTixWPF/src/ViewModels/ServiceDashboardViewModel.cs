@@ -162,7 +162,7 @@ public sealed class ServiceTicketCard
     public bool HasRemaining => _t.Total > 0.005m && _t.RemainingAmount > 0.005m && _t.Status != ServiceStatus.Cancelled;
     public string RemainingText => HasRemaining
         ? $"Kalan {_t.RemainingAmount:#,##0.##} ₺"
-        : _t.Total > 0.005m ? "Ödendi ✓" : "";
+        : IsPaid ? "Ödendi ✓" : "";
 
     /// <summary>İş emrinin önünde "ödendi" göstergesi — tutar &gt; 0 ve kalan ≈ 0.</summary>
     public bool IsPaid => _t.Total > 0.005m && _t.RemainingAmount <= 0.005m;

@@ -1084,7 +1084,7 @@ public partial class ServiceTicketEditorViewModel : ViewModelBase, INavigatedTo
                 Complaint = NullIfEmpty(Complaint),
                 Diagnosis = NullIfEmpty(Diagnosis),
                 Subtotal = Subtotal,
-                DiscountAmount = DiscountAmount,
+                DiscountAmount = Math.Min(DiscountAmount, Subtotal),
                 VatRate = VatRate,
                 VatAmount = VatAmount,
                 Total = Total,

@@ -114,8 +114,8 @@ public partial class SettingsViewModel : ViewModelBase, INavigatedTo
             Printers.Add(NoPrinter);
             try
             {
-                var server = new System.Printing.LocalPrintServer();
-                var queues = server.GetPrintQueues(
+                using var server = new System.Printing.LocalPrintServer();
+                using var queues = server.GetPrintQueues(
                     new[] { System.Printing.EnumeratedPrintQueueTypes.Local,
                             System.Printing.EnumeratedPrintQueueTypes.Connections });
                 foreach (var q in queues)

@@ -19,6 +19,7 @@ public partial class SuppliersViewModel : ViewModelBase, INavigatedTo
     private readonly ISupplierService _suppliers;
     private readonly IAppSettingsService _settings;
     private readonly ILogger<SuppliersViewModel> _logger;
+    private int _loadSeq;
 
     public bool CanManage => CurrentSession.HasPermission("ManageSuppliers");
 
@@ -46,10 +47,12 @@ public partial class SuppliersViewModel : ViewModelBase, INavigatedTo
 
     private async Task LoadAsync()
     {
+        var seq = ++_loadSeq;
         IsBusy = true;
         try
         {
             var list = await _suppliers.ListAsync(SearchTerm, 1000, OnlyWithDebt);
+            if (seq != _loadSeq) return;
             Suppliers.Clear();
             foreach (var s in list) Suppliers.Add(s);
             IsEmpty = Suppliers.Count == 0;
@@ -66,7 +69,7 @@ public partial class SuppliersViewModel : ViewModelBase, INavigatedTo
         }
         finally
         {
-            IsBusy = false;
+            if (seq == _loadSeq) IsBusy = false;
         }
     }
 

@@ -17,6 +17,7 @@ public partial class UsersViewModel : ViewModelBase, INavigatedTo
     private readonly IUserService _users;
     private readonly INavigationService _nav;
     private readonly ILogger<UsersViewModel> _logger;
+    private int _loadSeq;
 
     public ObservableCollection<User> Users { get; } = new();
     public ObservableCollection<Role> Roles { get; } = new();
@@ -36,10 +37,12 @@ public partial class UsersViewModel : ViewModelBase, INavigatedTo
 
     private async Task LoadAsync()
     {
+        var seq = ++_loadSeq;
         IsBusy = true;
         try
         {
             var us = await _users.ListAsync(IncludeInactive);
+            if (seq != _loadSeq) return;
             Users.Clear();
             foreach (var x in us) Users.Add(x);
 
@@ -48,7 +51,7 @@ public partial class UsersViewModel : ViewModelBase, INavigatedTo
             foreach (var r in rs) Roles.Add(r);
         }
         catch (Exception ex) { _logger.LogError(ex, "Kullanıcılar yüklenemedi"); StatusMessage = "Yükleme hatası: " + ex.Message; }
-        finally { IsBusy = false; }
+        finally { if (seq == _loadSeq) IsBusy = false; }
     }
 
     partial void OnIncludeInactiveChanged(bool value) => _ = LoadAsync();

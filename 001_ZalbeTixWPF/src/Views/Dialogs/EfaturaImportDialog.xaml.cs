@@ -201,8 +201,8 @@ public partial class EfaturaImportDialog : DialogBase
         try
         {
             var result = await _efatura.ImportAsync(_invoice, decisions, CurrentSession.UserIdOrNull);
-            if (!result.Success && !string.IsNullOrEmpty(result.Error))
-            { ErrText.Text = "Hata: " + result.Error; OkBtn.IsEnabled = true; return; }
+            if (!result.Success)
+            { ErrText.Text = "Hata: " + (result.Error ?? string.Join("\n• ", result.Warnings)); OkBtn.IsEnabled = true; return; }
 
             string msg = $"✓ {result.CreatedCount} yeni ürün, {result.UpdatedCount} mevcut ürün güncellendi · toplam stok girişi {DecimalInput.Format(result.TotalStockIn)}.";
             if (result.Warnings.Count > 0) msg += "\n\nUyarılar:\n• " + string.Join("\n• ", result.Warnings);

@@ -22,7 +22,7 @@ public partial class EfaturaPreviewDialog : DialogBase
         bool inLedger = false)
     {
         InitializeComponent();
-        _inv = inv; _suppliers = suppliers;
+        _inv = inv; _suppliers = suppliers; _inLedger = inLedger;
         // Tedarikçi kartı: yalnız yetkili + sağlayıcı geçilmişse.
         bool sup = suppliers is not null && CurrentSession.HasPermission("ManageSuppliers");
         SupplierPanel.Visibility = sup ? Visibility.Visible : Visibility.Collapsed;
@@ -82,6 +82,7 @@ public partial class EfaturaPreviewDialog : DialogBase
     // ---- tedarikçi eşleme (e-Fatura → mevcut kart, yoksa yeni kart) ----
     private readonly ParsedInvoice _inv;
     private readonly ISupplierService? _suppliers;
+    private readonly bool _inLedger;
     // null = yeni kart oluşturulacak; doluysa mevcut kart.
     public Supplier? ChosenSupplier { get; private set; }
     /// <summary>
@@ -151,8 +152,7 @@ public partial class EfaturaPreviewDialog : DialogBase
         if (pick.ShowDialog() != true) return;
         ChosenSupplier = pick.CreateNew ? null : pick.Picked;
         SupplierDecided = true;
-        // inLedger is not passed here, so the ledger note is not shown after a manual pick.
-        ShowSupplier(pick.CreateNew ? null : "elle seçildi");
+        ShowSupplier(pick.CreateNew ? null : "elle seçildi", _inLedger);
     }
 
     /// <summary>

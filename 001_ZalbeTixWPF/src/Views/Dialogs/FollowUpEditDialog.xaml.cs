@@ -112,8 +112,8 @@ public partial class FollowUpEditDialog : DialogBase
             // feeds the preview.
             if (_model.ServiceTicketId == null) _model.Plate = dlg.Picked.LastPlate;
             CustomerBox.Text = dlg.Picked.Name + "  " + dlg.Picked.DisplayPhone;
-            if (_sms.NormalizePhone(dlg.Picked.DisplayPhone) is null)
-                ErrText.Text = "Uyarı: müşterinin geçerli cep numarası yok, SMS gidemez.";
+            ErrText.Text = _sms.NormalizePhone(dlg.Picked.DisplayPhone) is null
+                ? "Uyarı: müşterinin geçerli cep numarası yok, SMS gidemez." : "";
             UpdatePreview();
         }
         await Task.CompletedTask;

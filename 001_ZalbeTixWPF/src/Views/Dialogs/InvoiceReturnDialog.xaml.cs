@@ -45,9 +45,9 @@ public partial class InvoiceReturnDialog : DialogBase
         {
             Index = index; Name = name; MaxQty = maxQty; UnitPrice = unitPrice;
             VatRate = vatRate; Unit = unit; CatalogItemId = catalogItemId; IsPart = isPart;
-            // The quantity starts at the full invoiced amount, written with a dot and at most two
+            // The quantity starts at the full invoiced amount, written with a dot and at most three
             // decimals.
-            _returnQtyText = maxQty.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+            _returnQtyText = maxQty.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         partial void OnCheckedChanged(bool value) => OnPropertyChanged(nameof(LineGross));

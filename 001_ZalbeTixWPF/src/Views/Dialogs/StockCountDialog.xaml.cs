@@ -3,7 +3,7 @@
  * Staff type counted quantities, and on confirmation one count-adjustment stock movement is
  * recorded for each row whose count differs. Each Row recomputes its difference display when its
  * text changes, then calls back into the dialog to refresh the summary line. The list shown is a
- * filtered copy of _all, rebuilt by ApplyFilter, and rows left blank are never booked. Movements
+ * filtered copy of _all, rebuilt by ApplyFilter, and rows left blank or unreadable are never booked. Movements
  * are written one at a time; failures are collected and reported, and the dialog still closes with
  * true.
  */
@@ -42,18 +42,18 @@ public partial class StockCountDialog : DialogBase
         public string Unit => Item.Unit;
         /// <summary>Diyalog açıldığındaki eldeki (sayım başlangıcı).</summary>
         public decimal OnHand { get; init; }
-        public string OnHandText => OnHand.ToString("0.##");
+        public string OnHandText => OnHand.ToString("0.###");
 
-        /// <summary>Yazılan eldeki miktarı — boş bırakılırsa "sayılmadı" sayılır.</summary>
+        /// <summary>Yazılan eldeki miktarı — boş bırakılırsa ya da okunamazsa "sayılmadı" sayılır.</summary>
         [ObservableProperty] private string _countedText = string.Empty;
-        public bool HasCount => !string.IsNullOrWhiteSpace(CountedText);
+        public bool HasCount => DecimalInput.Parse(CountedText, decimal.MinValue) != decimal.MinValue;
         /// <summary>
         /// The typed text is parsed through DecimalInput.Parse with 0 passed as the fallback.
         /// </summary>
         public decimal Counted => DecimalInput.Parse(CountedText, 0m);
 
         /// <summary>
-        /// Blank rows give 0, so they never count as differences; for example, OnHand 10 and typed
+        /// Blank or unreadable rows give 0, so they never count as differences; for example, OnHand 10 and typed
         /// "7.5" give Diff -2.5.
         /// </summary>
         public decimal Diff => HasCount ? Counted - OnHand : 0m;
