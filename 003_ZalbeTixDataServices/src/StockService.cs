@@ -9,14 +9,19 @@ public sealed class StockService : IStockService
 {
     private readonly IDbConnectionFactory _factory;
     private int _schemaReady;
+    private readonly SemaphoreSlim _schemaLock = new(1, 1);
 
     public StockService(IDbConnectionFactory factory) => _factory = factory;
 
     public async Task EnsureSchemaAsync()
     {
-        if (Interlocked.CompareExchange(ref _schemaReady, 1, 0) == 1) return;
-        using var conn = _factory.Create();
-        await conn.ExecuteAsync("""
+        if (Volatile.Read(ref _schemaReady) == 1) return;
+        await _schemaLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (_schemaReady == 1) return;
+            using var conn = _factory.Create();
+            await conn.ExecuteAsync("""
             IF OBJECT_ID('dbo.StockMovements','U') IS NULL
             BEGIN
                 CREATE TABLE dbo.StockMovements (
@@ -36,6 +41,9 @@ public sealed class StockService : IStockService
                 CREATE INDEX IX_StockMovements_Ref ON dbo.StockMovements(RefType, RefUuid);
             END
             """).ConfigureAwait(false);
+            Volatile.Write(ref _schemaReady, 1);
+        }
+        finally { _schemaLock.Release(); }
     }
 
     public async Task<decimal> GetOnHandAsync(int catalogItemId)

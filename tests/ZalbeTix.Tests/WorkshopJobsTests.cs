@@ -283,6 +283,9 @@ public sealed class WorkshopJobsTests
         var cat = new CatalogService(f);
         int pad = await cat.SaveAsync(new CatalogItem { Name = "Balata", UnitPrice = 350m, Cost = 200m });
         int oil = await cat.SaveAsync(new CatalogItem { Name = "Motor Yağı", UnitPrice = 900m });
+        // Four screens open at once, then each asks for stock: none reads the ledger table before it is made.
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => cat.GetByIdAsync(pad)));
+        Assert.Equal(new[] { 0m, 0m, 0m, 0m }, await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => stock.GetOnHandAsync(pad))));
         await stock.ReceiveAsync(pad, 10m, 200m, "EfaturaInbox", "uuid-1", 1, "ilk alış");
         await stock.ReceiveAsync(oil, 4m, 600m, null, null, null);
         await stock.SellAsync(oil, 1.5m, null, null);
