@@ -1,4 +1,7 @@
 using HizliEfatura;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using ZalbeTix.Core.Entities;
@@ -129,6 +132,32 @@ public sealed class EfaturaJobsTests : IDisposable
         var after = await s.Efatura.ListInboxAsync(new DateTime(2025, 3, 1), new DateTime(2025, 3, 31), onlyNew: false);
         Assert.Equal(new[] { true, false }, after.Select(i => i.Imported));
         Assert.True(after[0].IsRead);
+    }
+
+    // A provider that logs in and then answers each call by the end of its path, with HTTP 200.
+    private static async Task<WebApplication> ProviderAsync(params (string Op, string Body)[] answers)
+    {
+        var b = WebApplication.CreateSlimBuilder();
+        b.WebHost.UseUrls("http://127.0.0.1:0");
+        var app = b.Build();
+        answers = answers.Append(("UtilEncrypt", """{"username":"u","password":"p"}""")).Append(("Login", """{"Token":"t"}""")).ToArray();
+        app.Run(c => c.Response.WriteAsync(answers.First(a => c.Request.Path.Value!.EndsWith(a.Op)).Body));
+        await app.StartAsync();
+        return app;
+    }
+
+    [Fact]
+    public async Task Provider_failure_flag_is_an_error_and_string_amounts_take_a_dot_as_decimal_point()
+    {
+        var s = await NewAsync();
+        const string invoice = """{"JsonFile":{"invmodel":{"invoiceheader":{"PayableAmount":"1.500,50"},"invoiceLines":[{"ID":"1","Item_Name":"Balata","Quantity_Amount":"2.000","Price_Amount":"12.50","Price_Total":"25.00"}]}}}""";
+        await using var provider = await ProviderAsync(("GetDocumentList", """{"IsSucceeded":false,"Message":"Hatalı API Key!"}"""), ("GetDocumentFileJson", invoice));
+        await s.Settings.SetAsync("Efatura.Hizli.BaseUrl", provider.Urls.First());
+
+        Assert.Empty(await s.Efatura.ListInboxAsync(new DateTime(2025, 3, 1), new DateTime(2025, 3, 31), onlyNew: false));
+        Assert.Contains("Hatalı API Key!", s.Efatura.LastError);
+        var inv = (await s.Efatura.OpenAsync("u-1"))!;
+        Assert.Equal((1500.50m, 2m, 12.50m, 25m), (inv.PayableAmount, inv.Lines[0].Quantity, inv.Lines[0].UnitPriceExclVat, inv.Lines[0].LineTotalExclVat));
     }
 
     [Fact]

@@ -100,7 +100,7 @@ internal static class EfaturaInvoiceMapper
         if (v.ValueKind == JsonValueKind.String)
         {
             var s = (v.GetString() ?? "").Replace(" ", "");
-            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.GetCultureInfo("tr-TR"), out var tr)) return tr;
+            if (s.Contains(',') && decimal.TryParse(s, NumberStyles.Any, CultureInfo.GetCultureInfo("tr-TR"), out var tr)) return tr;
             if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var inv)) return inv;
         }
         return 0m;

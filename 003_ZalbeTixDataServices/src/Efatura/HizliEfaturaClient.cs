@@ -152,6 +152,7 @@ public sealed class HizliEfaturaClient : IHizliEfaturaClient
         var json = await GetAsync(path, ct).ConfigureAwait(false);
         if (json == null) return Array.Empty<EfaturaInboxItem>();
         var list = JsonSerializer.Deserialize<DocumentList>(json, Json);
+        if (list is { IsSucceeded: false, documents: null }) LastError = "Hızlı GetDocumentList: " + (list.Message ?? Trim(json));
         if (list?.documents == null) return Array.Empty<EfaturaInboxItem>();
         return list.documents.Select(d => new EfaturaInboxItem
         {
