@@ -196,6 +196,7 @@ WHEN NOT MATCHED THEN INSERT (SupplierTaxNo, ItemKey, SellerItemCode, CatalogIte
         }
 
         await EnsureSchemaAsync().ConfigureAwait(false);
+        await _stock.EnsureSchemaAsync().ConfigureAwait(false);
         using var conn = _factory.Create();
 
         var existing = await conn.QueryFirstOrDefaultAsync<DocRow>("SELECT Id, ImportedAt FROM dbo.EfaturaDocuments WHERE Uuid = @U;", new { U = invoice.Uuid }).ConfigureAwait(false);
@@ -246,6 +247,11 @@ VALUES (@Uuid, @AppType, @InvoiceNo, @SupplierName, @SupplierTaxNo, @IssueDate, 
                         K = NormKey(line.ItemName)
                     }).ConfigureAwait(false) ??
                  0;
+                // Yarım kalmış önceki aktarımda stoğa girmiş satır yeniden girilmez.
+                if (existing != null && catalogId > 0 && await conn.ExecuteScalarAsync<int>(
+                        "SELECT COUNT(*) FROM dbo.StockMovements WHERE RefType = N'Efatura' AND RefUuid = @U AND CatalogItemId = @C;",
+                        new { U = invoice.Uuid, C = catalogId }).ConfigureAwait(false) > 0)
+                    continue;
 
                 if (catalogId > 0)
                     item = await _catalog.GetByIdAsync(catalogId).ConfigureAwait(false);
@@ -302,7 +308,8 @@ VALUES (@Uuid, @AppType, @InvoiceNo, @SupplierName, @SupplierTaxNo, @IssueDate, 
             }
         }
 
-        await conn.ExecuteAsync("UPDATE dbo.EfaturaDocuments SET ImportedAt = SYSUTCDATETIME(), ImportedByUserId = @U WHERE Uuid = @Uuid;", new
+        if (result.Warnings.Count == 0) // satır hatası varsa belge açık kalır, başarısız satırlar yeniden aktarılabilir
+            await conn.ExecuteAsync("UPDATE dbo.EfaturaDocuments SET ImportedAt = SYSUTCDATETIME(), ImportedByUserId = @U WHERE Uuid = @Uuid;", new
         {
             U = userId,
             Uuid = invoice.Uuid
