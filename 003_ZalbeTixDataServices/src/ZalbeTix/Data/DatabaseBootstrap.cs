@@ -9,10 +9,12 @@ public static class DatabaseBootstrap
 {
     /// <summary>
     /// Bağlantı dizesine erişilebiliyorsa hiçbir iş yapmadan (true) döner.
-    /// Aksi hâlde sunucuya Integrated Security ile bağlanıp eksik veritabanını oluşturur.
+    /// Aksi hâlde sunucuya Integrated Security ile bağlanıp eksik veritabanını oluşturur; veritabanı zaten varsa
+    /// bağlantı dizesinin açılamama hatasını (false) döner.
     /// </summary>
     public static async Task<(bool Ok, string Message)> EnsureDatabaseAsync(string connectionString, CancellationToken ct = default)
     {
+        Exception? openError = null;
         using (var already = new SqlConnection(connectionString))
         {
             try
@@ -20,7 +22,7 @@ public static class DatabaseBootstrap
                 await already.OpenAsync(ct).ConfigureAwait(false);
                 return (true, "Veritabanı hazır.");
             }
-            catch { /* bootstrap'e geç */ }
+            catch (Exception ex) { openError = ex; /* bootstrap'e geç */ }
         }
 
         var target = new SqlConnectionStringBuilder(connectionString);
@@ -40,6 +42,11 @@ public static class DatabaseBootstrap
         using (var con = new SqlConnection(masterBuilder.ConnectionString))
         {
             await con.OpenAsync(ct).ConfigureAwait(false);
+            using var probe = con.CreateCommand();
+            probe.CommandText = "SELECT DB_ID(@Name)";
+            probe.Parameters.AddWithValue("@Name", initial);
+            if (await probe.ExecuteScalarAsync(ct).ConfigureAwait(false) is not DBNull)
+                return (false, openError!.Message);
             using var cmd = con.CreateCommand();
             cmd.CommandText = "IF DB_ID(@Name) IS NULL\n" +
                               $"    CREATE DATABASE [{initial.Replace("]", "]]")}]";
