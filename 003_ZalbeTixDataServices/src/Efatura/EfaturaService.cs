@@ -19,6 +19,7 @@ public sealed class EfaturaService : IEfaturaService
     private readonly IDbConnectionFactory _factory;
     private readonly ILogger<EfaturaService> _logger;
     private int _schemaReady;
+    private readonly SemaphoreSlim _schemaLock = new(1, 1);
 
     public EfaturaService(
         IHizliEfaturaClient client,
@@ -35,9 +36,13 @@ public sealed class EfaturaService : IEfaturaService
 
     private async Task EnsureSchemaAsync()
     {
-        if (Interlocked.CompareExchange(ref _schemaReady, 1, 0) == 1) return;
-        using var conn = _factory.Create();
-        const string sql = """
+        if (Volatile.Read(ref _schemaReady) == 1) return;
+        await _schemaLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (_schemaReady == 1) return;
+            using var conn = _factory.Create();
+            const string sql = """
 IF OBJECT_ID('dbo.EfaturaDocuments','U') IS NULL
 BEGIN
     CREATE TABLE dbo.EfaturaDocuments (
@@ -71,7 +76,10 @@ BEGIN
     CREATE UNIQUE INDEX UQ_EfaturaItemMaps_Key ON dbo.EfaturaItemMaps(SupplierTaxNo, ItemKey);
 END
 """;
-        await conn.ExecuteAsync(sql).ConfigureAwait(false);
+            await conn.ExecuteAsync(sql).ConfigureAwait(false);
+            Volatile.Write(ref _schemaReady, 1);
+        }
+        finally { _schemaLock.Release(); }
     }
 
     internal static string NormKey(string s)
@@ -220,7 +228,7 @@ VALUES (@Uuid, @AppType, @InvoiceNo, @SupplierName, @SupplierTaxNo, @IssueDate, 
         else if (existing.ImportedAt != null)
         {
             result.Success = true;
-            result.Warnings.Add($"Bu fatura zaten {existing.ImportedAt:dd.MM.yyyy HH:mm} tarihinde aktarılmış — stok yeniden girilmedi.");
+            result.Warnings.Add($"Bu fatura zaten {existing.ImportedAt.Value.ToLocalTime():dd.MM.yyyy HH:mm} tarihinde aktarılmış — stok yeniden girilmedi.");
             return result;
         }
 

@@ -189,9 +189,10 @@ public sealed class HizliEfaturaClient : IHizliEfaturaClient
             }
             var root = doc.RootElement;
             // dokümanı top-level "JsonFile" içinde de dönebilir → iç içeriği aç
+            JsonDocument? inner = null;
             if (root.TryGetProperty("JsonFile", out var jf))
-                root = jf.ValueKind == JsonValueKind.String ? JsonDocument.Parse(jf.GetString() ?? "{}").RootElement : jf;
-            return EfaturaInvoiceMapper.Map(root, uuid);
+                root = jf.ValueKind == JsonValueKind.String ? (inner = JsonDocument.Parse(jf.GetString() ?? "{}")).RootElement : jf;
+            using (inner) return EfaturaInvoiceMapper.Map(root, uuid);
         }
         catch (Exception ex) { _logger.LogWarning(ex, "Fatura JSON parse hata {Uuid}", uuid); return null; }
     }
@@ -202,7 +203,7 @@ public sealed class HizliEfaturaClient : IHizliEfaturaClient
         if (string.IsNullOrWhiteSpace(uuid)) return false;
         var ok1 = await GetAsync($"/HizliApi/RestApi/SetDocumentFlag?AppType=1&Uuid={Uri.EscapeDataString(uuid)}&Flag_Name=OKUNDU&Flag_Value=1", ct).ConfigureAwait(false);
         var ok2 = await GetAsync($"/HizliApi/RestApi/SetDocumentFlag?AppType=1&Uuid={Uri.EscapeDataString(uuid)}&Flag_Name=MUHASEBELESTIRILDI&Flag_Value=1", ct).ConfigureAwait(false);
-        return ok1 != null || ok2 != null;
+        return ok1 != null && ok2 != null;
     }
 
     private static string Trim(string s) => s.Length > 300 ? s[..300] : s;
