@@ -45,10 +45,13 @@ LEFT JOIN dbo.Users u ON u.Id = f.CreatedByUserId";
         using var conn = _factory.Create();
         if (f.Id > 0)
         {
+            var oldTicketId = await conn.ExecuteScalarAsync<int?>(
+                "SELECT ServiceTicketId FROM dbo.CustomerFollowUps WHERE Id=@Id;", new { f.Id }).ConfigureAwait(false);
             await conn.ExecuteAsync(@"
 UPDATE dbo.CustomerFollowUps SET CustomerId=@CustomerId, ServiceTicketId=@ServiceTicketId, QuoteId=@QuoteId, Kind=@Kind, Title=@Title,
     Note=@Note, DueAt=@DueAt, Status=@Status, SendSms=@SendSms, SmsText=@SmsText, UpdatedAt=SYSUTCDATETIME()
 WHERE Id=@Id;", p).ConfigureAwait(false);
+            if (oldTicketId != f.ServiceTicketId) await SyncTicketAsync(conn, oldTicketId).ConfigureAwait(false);
         }
         else
         {
