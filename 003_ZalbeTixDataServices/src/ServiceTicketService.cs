@@ -152,7 +152,7 @@ public sealed class ServiceTicketService : IServiceTicketService
             throw;
         }
 
-        await ReconcileStockAsync(t.Id).ConfigureAwait(false);
+        await ReconcileStockAsync(t.Id, t.CreatedByUserId).ConfigureAwait(false);
         await AutoFollowUpAsync(t.Id, t.Status).ConfigureAwait(false);
     }
 
@@ -542,8 +542,8 @@ public sealed class ServiceTicketService : IServiceTicketService
             SELECT TOP (@Top)
                    si.Description,
                    COUNT(*)            AS UseCount,
-                   MAX(si.UnitPrice)   AS LastUnitPrice,
-                   MAX(si.Cost)        AS LastCost,
+                   (SELECT TOP 1 l.UnitPrice FROM dbo.ServiceTicketItems l WHERE l.Description = si.Description ORDER BY l.Id DESC) AS LastUnitPrice,
+                   (SELECT TOP 1 l.Cost FROM dbo.ServiceTicketItems l WHERE l.Description = si.Description ORDER BY l.Id DESC) AS LastCost,
                    MIN(si.Kind)        AS Kind
             FROM dbo.ServiceTicketItems si
             WHERE LTRIM(RTRIM(si.Description)) <> N''
