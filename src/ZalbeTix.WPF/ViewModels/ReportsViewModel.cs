@@ -319,11 +319,11 @@ public partial class ReportsViewModel : ViewModelBase, INavigatedTo
                     rows.Add(row.ToArray());
                 }
                 {
-                    var t2 = new List<string> { "TOPLAM", Techs.Sum(r => r.TicketCount).ToString(),
+                    var totalsRow = new List<string> { "TOPLAM", Techs.Sum(r => r.TicketCount).ToString(),
                         Techs.Sum(r => r.DeliveredCount).ToString(), money(Techs.Sum(r => r.LaborTotal)),
                         money(Techs.Sum(r => r.PartsTotal)), money(Techs.Sum(r => r.Revenue)) };
-                    if (cost) t2.Add(money(Techs.Sum(r => r.NetProfit)));
-                    tot = t2.ToArray();
+                    if (cost) totalsRow.Add(money(Techs.Sum(r => r.NetProfit)));
+                    tot = totalsRow.ToArray();
                 }
                 break;
 
@@ -344,10 +344,10 @@ public partial class ReportsViewModel : ViewModelBase, INavigatedTo
                     rows.Add(row.ToArray());
                 }
                 {
-                    var t3 = new List<string> { $"TOPLAM ({StockItemCount} parça, {StockOutCount} stokta yok)", "", "" };
-                    if (cost) { t3.Add(""); t3.Add(money(StockTotalValue)); }
-                    t3.Add("");
-                    tot = t3.ToArray();
+                    var totalsRow = new List<string> { $"TOPLAM ({StockItemCount} parça, {StockOutCount} stokta yok)", "", "" };
+                    if (cost) { totalsRow.Add(""); totalsRow.Add(money(StockTotalValue)); }
+                    totalsRow.Add("");
+                    tot = totalsRow.ToArray();
                 }
                 break;
 
@@ -370,12 +370,12 @@ public partial class ReportsViewModel : ViewModelBase, INavigatedTo
                     rows.Add(row.ToArray());
                 }
                 {
-                    var t4 = new List<string> { "TOPLAM", PeriodRows.Sum(r => r.TicketCount).ToString(),
+                    var totalsRow = new List<string> { "TOPLAM", PeriodRows.Sum(r => r.TicketCount).ToString(),
                         PeriodRows.Sum(r => r.DeliveredCount).ToString(), money(PeriodRevenue),
                         money(PeriodRows.Sum(r => r.VatTotal)) };
-                    if (cost) { t4.Add(money(PeriodRows.Sum(r => r.CostTotal))); t4.Add(money(PeriodProfit)); }
-                    t4.Add(money(PeriodCollected));
-                    tot = t4.ToArray();
+                    if (cost) { totalsRow.Add(money(PeriodRows.Sum(r => r.CostTotal))); totalsRow.Add(money(PeriodProfit)); }
+                    totalsRow.Add(money(PeriodCollected));
+                    tot = totalsRow.ToArray();
                 }
                 break;
 
@@ -411,9 +411,9 @@ public partial class ReportsViewModel : ViewModelBase, INavigatedTo
                     rows.Add(row.ToArray());
                 }
                 {
-                    var t5 = new List<string> { "TOPLAM", "", "", qty(TopItems.Sum(r => r.Quantity)), money(TopItems.Sum(r => r.Total)) };
-                    if (cost) t5.Add(money(TopItems.Sum(r => r.Profit)));
-                    tot = t5.ToArray();
+                    var totalsRow = new List<string> { "TOPLAM", "", "", qty(TopItems.Sum(r => r.Quantity)), money(TopItems.Sum(r => r.Total)) };
+                    if (cost) totalsRow.Add(money(TopItems.Sum(r => r.Profit)));
+                    tot = totalsRow.ToArray();
                 }
                 break;
 
