@@ -293,11 +293,11 @@ public partial class ReportsViewModel : ViewModelBase, INavigatedTo
                     new PrintColumn("Pay %", 60, TextAlignment.Right, false), new PrintColumn("Ciro ₺", 110, TextAlignment.Right, false),
                 });
                 {
-                    int vte = Vehicles.Sum(v => v.TicketCount);
+                    int totalTickets = Vehicles.Sum(v => v.TicketCount);
                     foreach (var v in Vehicles)
                         rows.Add(new[] { v.Label, v.TicketCount.ToString(),
-                            vte > 0 ? (100d * v.TicketCount / vte).ToString("0.0") : "0", money(v.Revenue) });
-                    tot = new[] { "TOPLAM", vte.ToString(), "100", money(Vehicles.Sum(v => v.Revenue)) };
+                            totalTickets > 0 ? (100d * v.TicketCount / totalTickets).ToString("0.0") : "0", money(v.Revenue) });
+                    tot = new[] { "TOPLAM", totalTickets.ToString(), "100", money(Vehicles.Sum(v => v.Revenue)) };
                 }
                 break;
 
