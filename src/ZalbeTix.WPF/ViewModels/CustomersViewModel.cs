@@ -153,8 +153,8 @@ public partial class CustomersViewModel : ViewModelBase, INavigatedTo
         {
             var results = await _tickets.AddCustomerPaymentAsync(c.Id, dlg.Amount, dlg.Method, dlg.Note,
                 CurrentSession.UserIdOrNull);
-            var usulText = string.Join(", ", results.Select(p => $"#{p.ServiceNo} {p.Amount:#,##0.##} ₺"));
-            StatusMessage = $"✓ {c.Name}: {dlg.Amount:#,##0.##} ₺ tahsil edildi → {usulText}";
+            var appliedText = string.Join(", ", results.Select(p => $"#{p.ServiceNo} {p.Amount:#,##0.##} ₺"));
+            StatusMessage = $"✓ {c.Name}: {dlg.Amount:#,##0.##} ₺ tahsil edildi → {appliedText}";
             await LoadAsync();
         }
         catch (Exception ex)
