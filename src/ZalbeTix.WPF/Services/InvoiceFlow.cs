@@ -1,5 +1,6 @@
 using ZalbeTix.Core.Abstractions;
 using ZalbeTix.Core.Entities;
+using ZalbeTix.WPF.ViewModels;
 using ZalbeTix.WPF.Views.Dialogs;
 using Microsoft.Extensions.Logging;
 
@@ -129,7 +130,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
             if (dlg.ShowDialog() != true || dlg.FinalResult is not { Ok: true } r) return false;
 
             // İş emrine işle (çift-fatura koruması: zaten fatura varsa yazılmaz).
-            byte type = (byte)(r.IsEfatura ? 1 : 3);
+            byte type = (byte)(r.IsEfatura ? InvoiceType.EFatura : InvoiceType.EArsiv);
             var saved = await _tickets.SetInvoiceInfoAsync(t.Id, r.Uuid, r.InvoiceNo, type);
             await RecordAsync(IssuedInvoiceKind.Sale, ticketId: t.Id, supplierId: null,
                 name: req.CustomerName, taxNo: req.CustomerTaxNo, r: r, type: type, refUuid: null, refNo: null, draft: dlg.WasDraft);
@@ -196,14 +197,14 @@ public sealed class InvoiceFlow : IInvoiceFlow
 
             var api = await UseApiOpsAsync();
             var dlg = new InvoiceCancelDialog(
-                t.InvoiceTypeLabel, t.InvoiceNo ?? t.InvoiceUuid, t.InvoiceType == (byte)1,
+                t.InvoiceTypeLabel, t.InvoiceNo ?? t.InvoiceUuid, t.InvoiceType == (byte)InvoiceType.EFatura,
                 $"#{t.ServiceNo} · {t.Plate} · {t.CustomerName}", viaApi: api);
             if (dlg.ShowDialog() != true) return false;
 
             // 1) API varsa entegratörden/GİB'den iptal; yoksa sadece programda işaretle.
             bool ok; string msg;
             if (api)
-                (ok, msg) = await _issuer.CancelAsync(t.InvoiceUuid, t.InvoiceType ?? 3, dlg.Reason,
+                (ok, msg) = await _issuer.CancelAsync(t.InvoiceUuid, t.InvoiceType ?? (byte)InvoiceType.EArsiv, dlg.Reason,
                     t.InvoiceNo, t.CustomerName, t.InvoicedAt?.ToLocalTime());
             else
                 (ok, msg) = (true, "Programda iptal olarak işaretlendi (belge muhasebe / Hızlı portalında iptal edilir).");
@@ -217,7 +218,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
 
             MessageDialog.Info("Fatura iptal edildi",
                 (ok ? msg + "\n\n" : "") + $"#{t.ServiceNo} · {t.InvoiceNo}\nİş emrine yeniden fatura kesilebilir." +
-                (api && t.InvoiceType == 1
+                (api && t.InvoiceType == (byte)InvoiceType.EFatura
                     ? "\n\nNot: e-Fatura iptali GİB iptal/itiraz portalında alıcı onayına bağlıdır; alıcı 8 gün içinde onaylamazsa belge geçerli kalır."
                     : ""));
             return true;
@@ -239,7 +240,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
         {
             // LOCAL- kayıtlar API'ye gidemez → yalnız programda iptal et.
             var api = await UseApiOpsAsync() && !inv.Uuid.StartsWith("LOCAL-", StringComparison.Ordinal);
-            var dlg = new InvoiceCancelDialog(inv.TypeLabel, inv.InvoiceNo ?? inv.Uuid, inv.InvoiceType == (byte)1,
+            var dlg = new InvoiceCancelDialog(inv.TypeLabel, inv.InvoiceNo ?? inv.Uuid, inv.InvoiceType == (byte)InvoiceType.EFatura,
                 inv.KindLabel + " · " + inv.CounterpartyName, viaApi: api);
             if (dlg.ShowDialog() != true) return false;
 
@@ -317,7 +318,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
                 Address = orgReq.Address, Email = orgReq.Email, Phone = orgReq.Phone,
                 InvoiceTypeCode = "IADE", ReturnOfUuid = t.InvoiceUuid, ReturnOfInvoiceNo = t.InvoiceNo,
                 ReturnOfIssueDate = t.InvoicedAt?.ToLocalTime(),
-                ForceEfatura = t.InvoiceType == (byte)1 ? true : null,  // orijinal e-Fatura'ysa iade de e-Fatura
+                ForceEfatura = t.InvoiceType == (byte)InvoiceType.EFatura ? true : null,  // orijinal e-Fatura'ysa iade de e-Fatura
                 Note = $"İş emri #{t.ServiceNo} · Plaka {t.Plate}" + (string.IsNullOrWhiteSpace(pick.Reason) ? "" : " · İade nedeni: " + pick.Reason),
             };
             foreach (var r in pick.Selected)
@@ -336,11 +337,11 @@ public sealed class InvoiceFlow : IInvoiceFlow
                 // API'siz: iade faturası muhasebe/Hızlı portalında kesilir; numarası elle girilir.
                 var (ret, vat, gross) = Totals(pick.Selected);
                 if (AskManualReturnDoc($"Müşteriye iade — #{t.ServiceNo} · {t.Plate}", gross,
-                        t.InvoiceType == (byte)1) is not { } m) return false;
+                        t.InvoiceType == (byte)InvoiceType.EFatura) is not { } m) return false;
                 m.Net = ret; m.Vat = vat; r0 = m;
             }
 
-            var type = (byte)(r0.IsEfatura ? 1 : 3);
+            var type = (byte)(r0.IsEfatura ? InvoiceType.EFatura : InvoiceType.EArsiv);
 
             await RecordAsync(IssuedInvoiceKind.CustomerReturn, ticketId: t.Id, supplierId: null,
                 name: req.CustomerName, taxNo: req.CustomerTaxNo, r: r0, type: type,
@@ -445,7 +446,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
                 m.Net = net; m.Vat = vat; r0 = m;
             }
 
-            var type = (byte)(r0.IsEfatura ? 1 : 3);
+            var type = (byte)(r0.IsEfatura ? InvoiceType.EFatura : InvoiceType.EArsiv);
 
             await RecordAsync(IssuedInvoiceKind.SupplierReturn, ticketId: null, supplierId: supplierId,
                 name: req.CustomerName, taxNo: req.CustomerTaxNo, r: r0, type: type,
