@@ -335,10 +335,10 @@ public sealed class InvoiceFlow : IInvoiceFlow
             else
             {
                 // API'siz: iade faturası muhasebe/Hızlı portalında kesilir; numarası elle girilir.
-                var (ret, vat, gross) = Totals(pick.Selected);
+                var (net, vat, gross) = Totals(pick.Selected);
                 if (AskManualReturnDoc($"Müşteriye iade — #{t.ServiceNo} · {t.Plate}", gross,
                         t.InvoiceType == (byte)InvoiceType.EFatura) is not { } m) return false;
-                m.Net = ret; m.Vat = vat; r0 = m;
+                m.Net = net; m.Vat = vat; r0 = m;
             }
 
             var type = (byte)(r0.IsEfatura ? InvoiceType.EFatura : InvoiceType.EArsiv);
