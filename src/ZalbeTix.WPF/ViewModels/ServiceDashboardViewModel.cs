@@ -234,8 +234,7 @@ public sealed class ServiceTicketCard
                 return _t.Total > 0.005m && _t.Status != ServiceStatus.Cancelled
                     ? "Fatura yok"
                     : "";
-            var lbl = "🧾 " + _t.InvoiceTypeLabel + (string.IsNullOrWhiteSpace(_t.InvoiceNo) ? " ✓" : " " + _t.InvoiceNo);
-            return lbl;
+            return "🧾 " + _t.InvoiceTypeLabel + (string.IsNullOrWhiteSpace(_t.InvoiceNo) ? " ✓" : " " + _t.InvoiceNo);
         }
     }
 
