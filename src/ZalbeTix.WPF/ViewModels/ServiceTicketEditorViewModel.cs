@@ -909,7 +909,7 @@ public partial class ServiceTicketEditorViewModel : ViewModelBase, INavigatedTo
             }
 
             // Kaydedilmiş ama oluşturma tarihi henüz bilinmeyen satırlar için tarihi DB'den geri al.
-            if (System.Linq.Enumerable.Any(Lines, l => l.Item.Id > 0 && l.Item.CreatedAt == default))
+            if (Lines.Any(l => l.Item.Id > 0 && l.Item.CreatedAt == default))
             {
                 try
                 {
@@ -918,7 +918,7 @@ public partial class ServiceTicketEditorViewModel : ViewModelBase, INavigatedTo
                     {
                         foreach (var line in Lines)
                         {
-                            var match = System.Linq.Enumerable.FirstOrDefault(refreshed.Items, i => i.Id == line.Item.Id);
+                            var match = refreshed.Items.FirstOrDefault(i => i.Id == line.Item.Id);
                             if (match != null && line.Item.CreatedAt == default) { line.Item.CreatedAt = match.CreatedAt; line.NotifySaved(); }
                         }
                     }
