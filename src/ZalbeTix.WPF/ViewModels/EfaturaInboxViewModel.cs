@@ -300,10 +300,10 @@ public partial class EfaturaInboxViewModel : ViewModelBase, INavigatedTo
     partial void OnSelectedRangeChanged(InboxRange? value)
     {
         if (value is null || _suppressLoad) return;
-        var rng = value.Resolve(); var s = rng.From; var e = rng.To;
+        var rng = value.Resolve();
         // Both dates are set while the flag is up, so neither date handler clears the preset or
         // starts its own load. The one load below uses both new dates.
-        _suppressLoad = true; StartDate = s; EndDate = e; _suppressLoad = false;
+        _suppressLoad = true; StartDate = rng.From; EndDate = rng.To; _suppressLoad = false;
         _ = LoadAsync();
     }
     /// <summary>
