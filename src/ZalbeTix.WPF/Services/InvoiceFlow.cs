@@ -290,8 +290,8 @@ public sealed class InvoiceFlow : IInvoiceFlow
             var api = await UseApiOpsAsync();
             if (api)
             {
-                var (ok0, why0) = await _issuer.CheckConfiguredAsync();
-                if (!ok0) { MessageDialog.Error("Kesilemez", why0 ?? "Ayarlar eksik."); return false; }
+                var (ok, why) = await _issuer.CheckConfiguredAsync();
+                if (!ok) { MessageDialog.Error("Kesilemez", why ?? "Ayarlar eksik."); return false; }
             }
 
             var orgReq = await BuildRequestAsync(t);   // satırları fiyatlardan yeniden kurar
@@ -400,8 +400,8 @@ public sealed class InvoiceFlow : IInvoiceFlow
             var api = await UseApiOpsAsync();
             if (api)
             {
-                var (ok0, why0) = await _issuer.CheckConfiguredAsync();
-                if (!ok0) { MessageDialog.Error("Kesilemez", why0 ?? "Ayarlar eksik."); return false; }
+                var (ok, why) = await _issuer.CheckConfiguredAsync();
+                if (!ok) { MessageDialog.Error("Kesilemez", why ?? "Ayarlar eksik."); return false; }
             }
 
             var rows = invoice.Lines.Select((l, i) => new InvoiceReturnDialog.ReturnRow(
