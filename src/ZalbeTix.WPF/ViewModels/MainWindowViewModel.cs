@@ -198,18 +198,18 @@ public partial class MainWindowViewModel : ViewModelBase
         if (!LicenseAllows()) return;
         switch (entry.Tile.Code)
         {
-            case "DASHBOARD": _nav.NavigateTo<ServiceDashboardViewModel>(); break;
-            case "NEW": _nav.NavigateTo(_editorFactory(null, null)); break;
-            case "CUSTOMERS": _nav.NavigateTo<CustomersViewModel>(); break;
-            case "QUOTES": _nav.NavigateTo<QuotesViewModel>(); break;
-            case "FOLLOWUPS": _nav.NavigateTo<FollowUpsViewModel>(); break;
-            case "CATALOG": _nav.NavigateTo<CatalogViewModel>(); break;
-            case "REPORTS": _nav.NavigateTo<ReportsViewModel>(); break;
-            case "EFATURA": _nav.NavigateTo<EfaturaInboxViewModel>(); break;
-            case "INVOICES": _nav.NavigateTo<IssuedInvoicesViewModel>(); break;
-            case "SUPPLIERS": _nav.NavigateTo<SuppliersViewModel>(); break;
-            case "USERS": _nav.NavigateTo<UsersViewModel>(); break;
-            case "SETTINGS": _nav.NavigateTo<SettingsViewModel>(); break;
+            case NavMenu.Dashboard: _nav.NavigateTo<ServiceDashboardViewModel>(); break;
+            case NavMenu.NewTicket: _nav.NavigateTo(_editorFactory(null, null)); break;
+            case NavMenu.Customers: _nav.NavigateTo<CustomersViewModel>(); break;
+            case NavMenu.Quotes: _nav.NavigateTo<QuotesViewModel>(); break;
+            case NavMenu.FollowUps: _nav.NavigateTo<FollowUpsViewModel>(); break;
+            case NavMenu.Catalog: _nav.NavigateTo<CatalogViewModel>(); break;
+            case NavMenu.Reports: _nav.NavigateTo<ReportsViewModel>(); break;
+            case NavMenu.Efatura: _nav.NavigateTo<EfaturaInboxViewModel>(); break;
+            case NavMenu.Invoices: _nav.NavigateTo<IssuedInvoicesViewModel>(); break;
+            case NavMenu.Suppliers: _nav.NavigateTo<SuppliersViewModel>(); break;
+            case NavMenu.Users: _nav.NavigateTo<UsersViewModel>(); break;
+            case NavMenu.Settings: _nav.NavigateTo<SettingsViewModel>(); break;
             default: return;
         }
         Highlight(entry.Tile.Code);
@@ -256,19 +256,19 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             var s = await _stats.GetAsync(cts.Token);
-            if (Entry("DASHBOARD") is { } d)
+            if (Entry(NavMenu.Dashboard) is { } d)
             {
                 d.Badge = s.OpenTickets > 0 ? s.OpenTickets.ToString() : string.Empty;
                 d.Info = $"{s.OpenTickets} açık · {s.InProgress} işlemde · {s.AwaitingDelivery} teslim bekliyor";
             }
-            if (Entry("NEW") is { } n)
+            if (Entry(NavMenu.NewTicket) is { } n)
                 n.Info = $"Bugün {s.TodayAccepted} kabul · {s.TodayDelivered} teslim";
-            if (Entry("CUSTOMERS") is { } cu)
+            if (Entry(NavMenu.Customers) is { } cu)
             {
                 cu.Badge = s.CustomerCount > 0 ? s.CustomerCount.ToString() : string.Empty;
                 cu.Info = s.CustomerCount == 0 ? "Henüz müşteri yok" : "Cari kartlar, geçmiş";
             }
-            if (Entry("CATALOG") is { } c)
+            if (Entry(NavMenu.Catalog) is { } c)
             {
                 c.Info = s.OutOfStockParts > 0
                     ? $"{s.PartCount} parça · {s.OutOfStockParts} stokta yok"
@@ -276,14 +276,14 @@ public partial class MainWindowViewModel : ViewModelBase
                 c.Badge = s.OutOfStockParts > 0 ? s.OutOfStockParts.ToString() : string.Empty;
                 c.BadgeColor = "#FFC62828";
             }
-            if (Entry("REPORTS") is { } r)
+            if (Entry(NavMenu.Reports) is { } r)
                 r.Info = $"Bugün tahsilat {s.TodayCollected:N0} ₺";
-            if (Entry("USERS") is { } u)
+            if (Entry(NavMenu.Users) is { } u)
                 u.Info = $"{s.UserCount} aktif kullanıcı";
             // Takip ve teklif sayaçları ayrı korunur; okunamazlarsa panel sayaçları etkilenmez.
             try
             {
-                if (Entry("FOLLOWUPS") is { } f)
+                if (Entry(NavMenu.FollowUps) is { } f)
                 {
                     var (today, overdue) = await _followUps.GetCountsAsync();
                     f.Badge = overdue + today > 0 ? (overdue + today).ToString() : string.Empty;
@@ -292,7 +292,7 @@ public partial class MainWindowViewModel : ViewModelBase
                         ? $"{overdue} geciken · {today} bugün"
                         : today > 0 ? $"Bugün {today} takip" : "Hatırlatma, SMS, arama planı";
                 }
-                if (Entry("QUOTES") is { } q)
+                if (Entry(NavMenu.Quotes) is { } q)
                 {
                     var (open, orders) = await _quotes.GetCountsAsync();
                     q.Badge = open + orders > 0 ? (open + orders).ToString() : string.Empty;
@@ -312,7 +312,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private async Task RefreshEfaturaAsync()
     {
         if (_efaturaBusy || !IsShellVisible) return;
-        var entry = Entry("EFATURA");
+        var entry = Entry(NavMenu.Efatura);
         if (entry is null) return;   // Admin/Yönetici yetkiisiz oturumda menüde yok — yokken hiç okuma yapılmasın.
         _efaturaBusy = true;
         try
