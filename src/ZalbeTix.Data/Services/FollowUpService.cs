@@ -93,8 +93,8 @@ WHERE Id = @T;", new { T = ticketId.Value }).ConfigureAwait(false);
     {
         // Bugünün yerel gün sınırları UTC'ye çevrilir.
         var start = DateTime.Today;
-        var start0 = start.ToUniversalTime();
-        var end0 = start.AddDays(1).ToUniversalTime();
+        var startUtc = start.ToUniversalTime();
+        var endUtc = start.AddDays(1).ToUniversalTime();
 
         var where = filter switch
         {
@@ -113,7 +113,7 @@ WHERE Id = @T;", new { T = ticketId.Value }).ConfigureAwait(false);
         using var conn = _factory.Create();
         var rows = await conn.QueryAsync<CustomerFollowUp>(
             $"SELECT TOP (@Top) * FROM ({SelectBase} WHERE {where}) x {order.Replace("f.", "x.")};",
-            new { Top = top, S = start0, E = end0, T = "%" + (term ?? "").Trim() + "%" }).ConfigureAwait(false);
+            new { Top = top, S = startUtc, E = endUtc, T = "%" + (term ?? "").Trim() + "%" }).ConfigureAwait(false);
         return rows.ToList();
     }
 
@@ -160,12 +160,12 @@ WHERE Id=@Id;", new { Id = id, Ok = ok, R = result is { Length: > 400 } ? result
 
     public async Task<(int Today, int Overdue)> GetCountsAsync()
     {
-        var start0 = DateTime.Today.ToUniversalTime();
-        var end0 = DateTime.Today.AddDays(1).ToUniversalTime();
+        var startUtc = DateTime.Today.ToUniversalTime();
+        var endUtc = DateTime.Today.AddDays(1).ToUniversalTime();
         using var conn = _factory.Create();
         var row = await conn.QueryFirstAsync<(int Today, int Overdue)>(@"
 SELECT ISNULL(SUM(CASE WHEN DueAt >= @S AND DueAt < @E THEN 1 ELSE 0 END), 0), ISNULL(SUM(CASE WHEN DueAt < @S THEN 1 ELSE 0 END), 0)
-FROM dbo.CustomerFollowUps WHERE Status IN (0,1);", new { S = start0, E = end0 }).ConfigureAwait(false);
+FROM dbo.CustomerFollowUps WHERE Status IN (0,1);", new { S = startUtc, E = endUtc }).ConfigureAwait(false);
         return row;
     }
 
