@@ -163,10 +163,9 @@ WHERE Id=@Id;", new { Id = id, Ok = ok, R = result is { Length: > 400 } ? result
         var startUtc = DateTime.Today.ToUniversalTime();
         var endUtc = DateTime.Today.AddDays(1).ToUniversalTime();
         using var conn = _factory.Create();
-        var row = await conn.QueryFirstAsync<(int Today, int Overdue)>(@"
+        return await conn.QueryFirstAsync<(int Today, int Overdue)>(@"
 SELECT ISNULL(SUM(CASE WHEN DueAt >= @S AND DueAt < @E THEN 1 ELSE 0 END), 0), ISNULL(SUM(CASE WHEN DueAt < @S THEN 1 ELSE 0 END), 0)
 FROM dbo.CustomerFollowUps WHERE Status IN (0,1);", new { S = startUtc, E = endUtc }).ConfigureAwait(false);
-        return row;
     }
 
     public async Task<bool> HasOpenForTicketAsync(int serviceTicketId)
