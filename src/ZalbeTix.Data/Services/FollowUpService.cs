@@ -217,7 +217,7 @@ FROM dbo.CustomerFollowUps WHERE Status IN (0,1);", new { S = startUtc, E = endU
         var t = await conn.QueryFirstOrDefaultAsync<FinishedRow>(
             "SELECT Id, CustomerId, Plate, DeliveredAt, UpdatedAt, CreatedAt, Status, ServiceNo FROM dbo.ServiceTickets WHERE Id=@Id AND IsActive=1;",
             new { Id = serviceTicketId }).ConfigureAwait(false);
-        if (t is null || t.CustomerId is null || t.Status is not (3 or 4)) return null; // yalnız Teslim Edildi/Arşiv
+        if (t is null || t.CustomerId is null || t.Status is not ((byte)ServiceStatus.Completed or (byte)ServiceStatus.Delivered)) return null; // yalnız Teslim Edildi/Arşiv
 
         // Zaten herhangi bir (açık veya kapalı) takip varsa bir kez daha üretme.
         var existing = await conn.ExecuteScalarAsync<int>(
