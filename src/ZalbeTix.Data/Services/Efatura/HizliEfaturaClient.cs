@@ -201,9 +201,9 @@ public sealed class HizliEfaturaClient : IHizliEfaturaClient
     public async Task<bool> MarkAccountedAsync(string uuid, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(uuid)) return false;
-        var ok1 = await GetAsync($"/HizliApi/RestApi/SetDocumentFlag?AppType=1&Uuid={Uri.EscapeDataString(uuid)}&Flag_Name=OKUNDU&Flag_Value=1", ct).ConfigureAwait(false);
-        var ok2 = await GetAsync($"/HizliApi/RestApi/SetDocumentFlag?AppType=1&Uuid={Uri.EscapeDataString(uuid)}&Flag_Name=MUHASEBELESTIRILDI&Flag_Value=1", ct).ConfigureAwait(false);
-        return ok1 != null && ok2 != null;
+        var markedRead = await GetAsync($"/HizliApi/RestApi/SetDocumentFlag?AppType=1&Uuid={Uri.EscapeDataString(uuid)}&Flag_Name=OKUNDU&Flag_Value=1", ct).ConfigureAwait(false);
+        var markedAccounted = await GetAsync($"/HizliApi/RestApi/SetDocumentFlag?AppType=1&Uuid={Uri.EscapeDataString(uuid)}&Flag_Name=MUHASEBELESTIRILDI&Flag_Value=1", ct).ConfigureAwait(false);
+        return markedRead != null && markedAccounted != null;
     }
 
     private static string Trim(string s) => s.Length > 300 ? s[..300] : s;
