@@ -180,7 +180,7 @@ ORDER BY SUM(si.LineTotal) DESC;";
     {
         var (fromUtc, toUtcExclusive) = Range(fromLocal, toLocal);
         using var conn = _factory.Create();
-        const string bySql = @"
+        const string modelSql = @"
 SELECT ISNULL(NULLIF(LTRIM(RTRIM(t.Brand)), N''), N'(Belirsiz)') AS Brand, NULLIF(LTRIM(RTRIM(t.Model)), N'') AS Model,
        COUNT(*) AS TicketCount, ISNULL(SUM(t.Total), 0) AS Revenue
 FROM dbo.ServiceTickets t
@@ -194,7 +194,7 @@ FROM dbo.ServiceTickets t
 WHERE t.IsActive = 1 AND t.Status <> 5 AND t.CreatedAt >= @F AND t.CreatedAt < @T
 GROUP BY ISNULL(NULLIF(LTRIM(RTRIM(t.Brand)), N''), N'(Belirsiz)')
 ORDER BY COUNT(*) DESC;";
-        var rows = await conn.QueryAsync<VehicleReportRow>(byModel ? bySql : brandSql, new { F = fromUtc, T = toUtcExclusive }).ConfigureAwait(false);
+        var rows = await conn.QueryAsync<VehicleReportRow>(byModel ? modelSql : brandSql, new { F = fromUtc, T = toUtcExclusive }).ConfigureAwait(false);
         return rows.ToList();
     }
 
