@@ -82,10 +82,10 @@ public sealed class UserService : IUserService
                 SELECT COUNT(*) FROM dbo.Users u INNER JOIN dbo.Roles r ON r.Id = u.RoleId
                 WHERE u.IsActive = 1 AND r.IsAdmin = 1 AND u.Id <> @Id;
                 """, new { Id = id }).ConfigureAwait(false);
-            var target = await conn.ExecuteScalarAsync<bool>("""
+            var targetIsAdmin = await conn.ExecuteScalarAsync<bool>("""
                 SELECT r.IsAdmin FROM dbo.Users u INNER JOIN dbo.Roles r ON r.Id = u.RoleId WHERE u.Id = @Id;
                 """, new { Id = id }).ConfigureAwait(false);
-            if (target && adminCount == 0)
+            if (targetIsAdmin && adminCount == 0)
                 throw new InvalidOperationException("Son yönetici pasife alınamaz.");
         }
         await conn.ExecuteAsync("UPDATE dbo.Users SET IsActive = @A, UpdatedAt = SYSUTCDATETIME() WHERE Id = @Id;", new { Id = id, A = isActive }).ConfigureAwait(false);
