@@ -49,11 +49,11 @@ public sealed class NetgsmSmsSender : ISmsSender
         string resp;
         try
         {
-            using var req = await Http.GetAsync(url, ct).ConfigureAwait(false);
-            resp = (await req.Content.ReadAsStringAsync(ct).ConfigureAwait(false)).Trim();
-            if (!req.IsSuccessStatusCode)
+            using var httpResponse = await Http.GetAsync(url, ct).ConfigureAwait(false);
+            resp = (await httpResponse.Content.ReadAsStringAsync(ct).ConfigureAwait(false)).Trim();
+            if (!httpResponse.IsSuccessStatusCode)
             {
-                return (false, null, $"HTTP {(int)req.StatusCode}: {Short(resp)}");
+                return (false, null, $"HTTP {(int)httpResponse.StatusCode}: {Short(resp)}");
             }
         }
         catch (Exception ex)
