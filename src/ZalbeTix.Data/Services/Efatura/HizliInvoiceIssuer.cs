@@ -304,7 +304,6 @@ public sealed class HizliInvoiceIssuer : IInvoiceIssuer
             Email = req.Email ?? "", Phone = req.Phone ?? "",
             IsMainAddress = true,
         };
-        var invoiceProducts = prods;
         var users = Array.Empty<object>();
         var admins = Array.Empty<object>();
         var senderTaxpayer = new
@@ -335,7 +334,7 @@ public sealed class HizliInvoiceIssuer : IInvoiceIssuer
             {
                 Invoice = invoice,
                 Customer = customer,
-                InvoiceProducts = invoiceProducts,
+                InvoiceProducts = prods,
                 Users = users,
                 Administrators = admins,
                 Taxpayer = new { Party = senderTaxpayer },
