@@ -85,8 +85,8 @@ END
     internal static string NormKey(string s)
     {
         if (string.IsNullOrWhiteSpace(s)) return string.Empty;
-        var trimmed = s.Trim().Split(default(char[]?), StringSplitOptions.RemoveEmptyEntries);
-        var one = string.Join(" ", trimmed).ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
+        var words = s.Trim().Split(default(char[]?), StringSplitOptions.RemoveEmptyEntries);
+        var one = string.Join(" ", words).ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
         return one.Length > 300 ? one[..300] : one;
     }
 
