@@ -9,7 +9,7 @@ namespace ZalbeTix.Data.Services.Efatura;
 /// <summary>
 /// Entegratör üzerinden gelen faturaları listeler ve kabul-stoğa-yaz işlemini yürütür. MatchLines,
 /// fatura açılırken çağrılır: kalemleri tedarikçinin önceki eşleşme kayıtlarıyla, ürün koduyla veya
-/// ürün adıyla otomatik eşler (aksi hâlde ürün zaten kayıtlı olsa bile yeni ürün olarak oluşturuyordu).
+/// ürün adıyla otomatik eşler.
 /// </summary>
 public sealed class EfaturaService : IEfaturaService
 {
