@@ -620,11 +620,11 @@ END").ConfigureAwait(false);
             ("Sms.SendHourFrom",         "9"),
             ("Sms.SendHourTo",           "20"),
         };
-        foreach (var add in smsDefaults)
+        foreach (var setting in smsDefaults)
         {
             await conn.ExecuteAsync(
                 "IF NOT EXISTS (SELECT 1 FROM dbo.AppSettings WHERE [Key] = @K) INSERT INTO dbo.AppSettings ([Key], [Value]) VALUES (@K, @V);",
-                new { K = add.Key, V = add.Value }).ConfigureAwait(false);
+                new { K = setting.Key, V = setting.Value }).ConfigureAwait(false);
         }
     }
 }
