@@ -93,8 +93,8 @@ WHERE Id = @T;", new { T = ticketId.Value }).ConfigureAwait(false);
     {
         // Bugünün yerel gün sınırları UTC'ye çevrilir.
         var start = DateTime.Today;
-        var start0 = start.ToUniversalTime();
-        var end0 = start.AddDays(1).ToUniversalTime();
+        var startUtc = start.ToUniversalTime();
+        var endUtc = start.AddDays(1).ToUniversalTime();
 
         var where = filter switch
         {
@@ -113,7 +113,7 @@ WHERE Id = @T;", new { T = ticketId.Value }).ConfigureAwait(false);
         using var conn = _factory.Create();
         var rows = await conn.QueryAsync<CustomerFollowUp>(
             $"SELECT TOP (@Top) * FROM ({SelectBase} WHERE {where}) x {order.Replace("f.", "x.")};",
-            new { Top = top, S = start0, E = end0, T = "%" + (term ?? "").Trim() + "%" }).ConfigureAwait(false);
+            new { Top = top, S = startUtc, E = endUtc, T = "%" + (term ?? "").Trim() + "%" }).ConfigureAwait(false);
         return rows.ToList();
     }
 
@@ -160,13 +160,12 @@ WHERE Id=@Id;", new { Id = id, Ok = ok, R = result is { Length: > 400 } ? result
 
     public async Task<(int Today, int Overdue)> GetCountsAsync()
     {
-        var start0 = DateTime.Today.ToUniversalTime();
-        var end0 = DateTime.Today.AddDays(1).ToUniversalTime();
+        var startUtc = DateTime.Today.ToUniversalTime();
+        var endUtc = DateTime.Today.AddDays(1).ToUniversalTime();
         using var conn = _factory.Create();
-        var row = await conn.QueryFirstAsync<(int Today, int Overdue)>(@"
+        return await conn.QueryFirstAsync<(int Today, int Overdue)>(@"
 SELECT ISNULL(SUM(CASE WHEN DueAt >= @S AND DueAt < @E THEN 1 ELSE 0 END), 0), ISNULL(SUM(CASE WHEN DueAt < @S THEN 1 ELSE 0 END), 0)
-FROM dbo.CustomerFollowUps WHERE Status IN (0,1);", new { S = start0, E = end0 }).ConfigureAwait(false);
-        return row;
+FROM dbo.CustomerFollowUps WHERE Status IN (0,1);", new { S = startUtc, E = endUtc }).ConfigureAwait(false);
     }
 
     public async Task<bool> HasOpenForTicketAsync(int serviceTicketId)
@@ -218,7 +217,7 @@ FROM dbo.CustomerFollowUps WHERE Status IN (0,1);", new { S = start0, E = end0 }
         var t = await conn.QueryFirstOrDefaultAsync<FinishedRow>(
             "SELECT Id, CustomerId, Plate, DeliveredAt, UpdatedAt, CreatedAt, Status, ServiceNo FROM dbo.ServiceTickets WHERE Id=@Id AND IsActive=1;",
             new { Id = serviceTicketId }).ConfigureAwait(false);
-        if (t is null || t.CustomerId is null || t.Status is not (3 or 4)) return null; // yalnız Teslim Edildi/Arşiv
+        if (t is null || t.CustomerId is null || t.Status is not ((byte)ServiceStatus.Completed or (byte)ServiceStatus.Delivered)) return null; // yalnız Teslim Edildi/Arşiv
 
         // Zaten herhangi bir (açık veya kapalı) takip varsa bir kez daha üretme.
         var existing = await conn.ExecuteScalarAsync<int>(

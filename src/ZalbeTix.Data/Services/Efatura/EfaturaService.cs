@@ -9,7 +9,7 @@ namespace ZalbeTix.Data.Services.Efatura;
 /// <summary>
 /// Entegratör üzerinden gelen faturaları listeler ve kabul-stoğa-yaz işlemini yürütür. MatchLines,
 /// fatura açılırken çağrılır: kalemleri tedarikçinin önceki eşleşme kayıtlarıyla, ürün koduyla veya
-/// ürün adıyla otomatik eşler (aksi hâlde ürün zaten kayıtlı olsa bile yeni ürün olarak oluşturuyordu).
+/// ürün adıyla otomatik eşler.
 /// </summary>
 public sealed class EfaturaService : IEfaturaService
 {
@@ -85,8 +85,8 @@ END
     internal static string NormKey(string s)
     {
         if (string.IsNullOrWhiteSpace(s)) return string.Empty;
-        var trimmed = s.Trim().Split(default(char[]?), StringSplitOptions.RemoveEmptyEntries);
-        var one = string.Join(" ", trimmed).ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
+        var words = s.Trim().Split(default(char[]?), StringSplitOptions.RemoveEmptyEntries);
+        var one = string.Join(" ", words).ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
         return one.Length > 300 ? one[..300] : one;
     }
 
