@@ -26,7 +26,7 @@ public partial class CustomerEditDialog : DialogBase
 
     /// <param name="prefill">
     /// Yeni müşteri için ön-doldurulacak metin: rakamlıysa telefon (en az 7 hane), değilse ad.
-    /// Fiş ekranında ZATEN bulunamayan bir numara/adla açıldığında buraya o yazılır (#39).
+    /// Fiş ekranında ZATEN bulunamayan bir numara/adla açıldığında buraya o yazılır.
     /// </param>
     public CustomerEditDialog(ICustomerService customers, Customer? existing, string? prefill = null)
     {
@@ -70,7 +70,7 @@ public partial class CustomerEditDialog : DialogBase
     {
         if (string.IsNullOrWhiteSpace(NameBox.Text)) { ErrText.Text = "Ad zorunlu."; NameBox.Focus(); return; }
 
-        // VKN/TCKN biçim kontrolü (varsa): 10 veya 11 rakam (#69)
+        // VKN/TCKN biçim kontrolü (varsa): 10 veya 11 rakam
         var vkn = (TaxNoBox.Text ?? "").Trim();
         // An empty value passes. "123456789" fails on length, and "12345678A0" fails on the digit
         // check.

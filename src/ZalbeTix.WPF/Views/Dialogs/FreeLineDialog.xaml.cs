@@ -70,7 +70,7 @@ public partial class FreeLineDialog : DialogBase
 
         Loaded += (_, _) =>
         {
-            // Popup kendi compose surface'i; ekrandaki büyütme buraya taşınsın (IR-8),
+            // Popup kendi compose surface'i; ekrandaki büyütme buraya taşınsın,
             // genişlik de ölçülen hücreden (scale-korumalı) gelsin.
             var sc = UiScale.ScaleOf(this);
             // The popup renders on its own surface, so the window scale is copied onto its root; a
