@@ -96,7 +96,7 @@ public partial class FollowUpEditDialog : DialogBase
             // SendSmsBox raises no Unchecked event at startup, which would leave SmsPanel visible.
             UpdatePreview();
             SendSms_Changed(this, new RoutedEventArgs());
-            (model.CustomerId > 0 ? (UIElement)TitleBox : CustomerBox).Focus();
+            (model.CustomerId > 0 ? TitleBox : CustomerBox).Focus();
         };
     }
 

@@ -124,7 +124,7 @@ public partial class QuoteEditorDialog : DialogBase
             _ready = true;
             Recalc();
             // Cari kartla geliyorsa firma/araç adı zaten dolu — odak iş açıklamasına
-            (q.CustomerId.HasValue ? (UIElement)TitleBox : CustomerBox).Focus();
+            (q.CustomerId.HasValue ? TitleBox : CustomerBox).Focus();
         };
     }
 
