@@ -118,14 +118,14 @@ public partial class CustomerDetailDialog : DialogBase
         {
             var all = await _settings.GetAllAsync();
             // Returns null when a setting key is absent.
-            static string? G(IReadOnlyDictionary<string, string> m, string k) => m.TryGetValue(k, out var v) ? v : null;
+            static string? Setting(IReadOnlyDictionary<string, string> m, string k) => m.TryGetValue(k, out var v) ? v : null;
             var doc = new TablePrinter.Doc
             {
-                BusinessName = G(all, "Business.Name"),
+                BusinessName = Setting(all, "Business.Name"),
                 Title = "CARİ EKSTRE — " + _c.Name,
                 Subtitle = string.Join("  ·  ", new[] { _c.CompanyTitle, _c.DisplayPhone,
                     string.IsNullOrWhiteSpace(_c.TaxNo) ? null : "VKN/TCKN " + _c.TaxNo, _c.Address }.Where(s => !string.IsNullOrWhiteSpace(s))),
-                Footer = G(all, "Print.FooterNote")
+                Footer = Setting(all, "Print.FooterNote")
             };
             doc.Columns.Add(new PrintColumn("Tarih", 80));
             doc.Columns.Add(new PrintColumn("Belge", 70));
@@ -154,7 +154,7 @@ public partial class CustomerDetailDialog : DialogBase
             }
             doc.TotalsRow = new[] { "", "", "TOPLAM", TablePrinter.Money(movs.Sum(m => m.Debit)), TablePrinter.Money(movs.Sum(m => m.Credit)), TablePrinter.Money(running) };
             // The confirmation appears only when Print reports success.
-            if (TablePrinter.Print(doc, G(all, "Print.A4PrinterName"), "Ekstre " + _c.Name)) MsgText.Text = "✓ Ekstre yazdırıldı";
+            if (TablePrinter.Print(doc, Setting(all, "Print.A4PrinterName"), "Ekstre " + _c.Name)) MsgText.Text = "✓ Ekstre yazdırıldı";
         }
         catch (Exception ex) { MsgText.Text = "Yazdırma hatası: " + ex.Message; }
     }

@@ -158,12 +158,12 @@ public partial class SupplierDetailDialog : DialogBase
             var all = await _settings.GetAllAsync();
             // Returns null for a missing setting key, so the business name and the printer name
             // may both be null.
-            string? mv(string k) => all.TryGetValue(k, out var v) ? v : null;
+            string? Setting(string k) => all.TryGetValue(k, out var v) ? v : null;
             var doc = new TablePrinter.Doc
             {
                 Title        = "TEDARİKÇİ EKSTRESİ",
                 Subtitle     = _s.Name + (string.IsNullOrWhiteSpace(_s.TaxNo) ? "" : "  ·  VKN " + _s.TaxNo),
-                BusinessName = mv("Business.Name"),
+                BusinessName = Setting("Business.Name"),
                 Footer       = $"Borcumuz: {_s.Balance:#,##0.00} ₺",
             };
             doc.Columns.Add(new PrintColumn("Tarih",     70,  widthIsStar: false));
@@ -200,7 +200,7 @@ public partial class SupplierDetailDialog : DialogBase
             doc.TotalsRow = new[] { "", "", "", "TOPLAM", TablePrinter.Money(tDebit), TablePrinter.Money(tCredit), TablePrinter.Money(running) };
             // The success message appears only when Print returns true; a false return leaves the
             // status text as it was.
-            if (TablePrinter.Print(doc, mv("Print.A4PrinterName"), "Ekstre " + _s.Name))
+            if (TablePrinter.Print(doc, Setting("Print.A4PrinterName"), "Ekstre " + _s.Name))
                 MsgText.Text = "✓ Ekstre yazdırıldı";
         }
         catch (Exception ex) { MsgText.Text = "Yazdırma hatası: " + ex.Message; }
