@@ -24,12 +24,12 @@ public partial class EfaturaPreviewDialog : DialogBase
         InitializeComponent();
         _inv = inv; _suppliers = suppliers; _inLedger = inLedger;
         // Tedarikçi kartı: yalnız yetkili + sağlayıcı geçilmişse.
-        bool sup = suppliers is not null && CurrentSession.HasPermission("ManageSuppliers");
-        SupplierPanel.Visibility = sup ? Visibility.Visible : Visibility.Collapsed;
+        bool canSuppliers = suppliers is not null && CurrentSession.HasPermission("ManageSuppliers");
+        SupplierPanel.Visibility = canSuppliers ? Visibility.Visible : Visibility.Collapsed;
         // Waiting for Loaded lets the window appear before the supplier list arrives. The
         // null-forgiving use of _suppliers in SuggestSupplierAsync relies on this handler being
-        // attached only when sup is true.
-        if (sup) Loaded += async (_, _) => await SuggestSupplierAsync(inLedger);
+        // attached only when canSuppliers is true.
+        if (canSuppliers) Loaded += async (_, _) => await SuggestSupplierAsync(inLedger);
         TitleText.Text = "🧾 " + (string.IsNullOrWhiteSpace(inv.SupplierName) ? "Tedarikçi" : inv.SupplierName);
         // Blank parts are filtered out before joining, so a missing invoice number, tax number or
         // date leaves no stray separator. The currency is shown only when it is not TRY.
