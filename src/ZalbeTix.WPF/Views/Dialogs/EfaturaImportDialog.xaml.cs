@@ -122,7 +122,7 @@ public partial class EfaturaImportDialog : DialogBase
                 s, s.Name + (string.IsNullOrWhiteSpace(s.TaxNo) ? "" : " · VKN " + s.TaxNo)
                    + (s.HasDebt ? $" · borç {s.Balance:#,##0.00} ₺" : ""))));
             SupplierCombo.ItemsSource = options;
-            SupplierCombo.SelectedItem = hit is not null ? options.First(o => o.S?.Id == hit.Id) : options[0];
+            SupplierCombo.SelectedItem = hit is not null ? options.First(o => o.Supplier?.Id == hit.Id) : options[0];
             SupplierHint.Text = byVkn is not null ? "✓ VKN ile eşleşti: " + byVkn.Name
                 : byName is not null ? "✓ Ada göre eşleşti: " + byName.Name + " (VKN kartta yok — kaydedilince eklenir)"
                 : "Bu VKN/ad ile kayıtlı tedarikçi yok → onayda yeni tedarikçi kartı açılır (listeden mevcut bir kart da seçebilirsiniz).";
@@ -137,7 +137,7 @@ public partial class EfaturaImportDialog : DialogBase
     /// </summary>
     private void SupplierCombo_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        if (SupplierCombo.SelectedItem is SupplierOption { S: { } s } && s is not null)
+        if (SupplierCombo.SelectedItem is SupplierOption { Supplier: { } s } && s is not null)
             SupplierHint.Text = "Seçili: " + s.Name
                 + (s.HasDebt ? $" · mevcut borç {s.Balance:#,##0.00} ₺ → fatura sonrası {s.Balance + _invoice.PayableAmount:#,##0.00} ₺" : "");
     }
@@ -219,7 +219,7 @@ public partial class EfaturaImportDialog : DialogBase
                     // the option's supplier, which is null for the create option; in either case a
                     // null goes to FindOrCreateAsync.
                     var chosen = _presetSupplier ? _preset
-                        : (SupplierCombo.SelectedItem as SupplierOption)?.S;
+                        : (SupplierCombo.SelectedItem as SupplierOption)?.Supplier;
                     var s = chosen ?? await _suppliers.FindOrCreateAsync(_invoice.SupplierTaxNo, _invoice.SupplierName);
                     // Seçilen mevcut tedarikçinin VKN'si boşsa ve faturada varsa → VKN karta yazılır.
                     if (chosen is not null && string.IsNullOrWhiteSpace(s.TaxNo) && !string.IsNullOrWhiteSpace(_invoice.SupplierTaxNo))
@@ -247,5 +247,5 @@ public partial class EfaturaImportDialog : DialogBase
     private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
 
     /// <summary>Tedarikçi seçim kutusundaki bir seçenek (null: yeni tedarikçi oluştur).</summary>
-    private sealed record SupplierOption(Supplier? S, string Label);
+    private sealed record SupplierOption(Supplier? Supplier, string Label);
 }
