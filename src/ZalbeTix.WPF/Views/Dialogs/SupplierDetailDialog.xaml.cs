@@ -37,8 +37,8 @@ public partial class SupplierDetailDialog : DialogBase
         _s = s; _suppliers = suppliers; _settings = settings;
         // The same permission decides the CanVoid flag in LoadAsync, so users without it see
         // neither the entry buttons nor a void action.
-        bool admin = Services.CurrentSession.HasPermission("ManageSuppliers");
-        InvBtn.Visibility = RetBtn.Visibility = PayBtn.Visibility = admin ? Visibility.Visible : Visibility.Collapsed;
+        bool canManage = Services.CurrentSession.HasPermission("ManageSuppliers");
+        InvBtn.Visibility = RetBtn.Visibility = PayBtn.Visibility = canManage ? Visibility.Visible : Visibility.Collapsed;
         // Loading waits until the window is shown; LoadAsync catches its own exceptions, so this
         // async lambda never throws into the dispatcher.
         Loaded += async (_, _) => await LoadAsync();
@@ -61,7 +61,7 @@ public partial class SupplierDetailDialog : DialogBase
             BalText.Text  = $"{_s.Balance:#,##0.00} ₺";
             CntText.Text  = _s.InvoiceCount.ToString();
 
-            bool admin = Services.CurrentSession.HasPermission("ManageSuppliers");
+            bool canManage = Services.CurrentSession.HasPermission("ManageSuppliers");
             decimal running = 0;
             var rows = new List<Row>();
             foreach (var t in _rows.Reverse())
@@ -80,7 +80,7 @@ public partial class SupplierDetailDialog : DialogBase
                     t.IsDebit && !t.IsVoid ? $"{t.Amount:#,##0.00}" : "",
                     !t.IsDebit && !t.IsVoid ? $"{t.Amount:#,##0.00}" : "",
                     t.IsVoid ? "iptal" : $"{running:#,##0.00}",
-                    t.IsVoid, admin && !t.IsVoid));
+                    t.IsVoid, canManage && !t.IsVoid));
             }
             rows.Reverse();
             List.ItemsSource = rows;
