@@ -218,14 +218,14 @@ public partial class QuoteEditorDialog : DialogBase
         var taxable = sub - disc;
         // With VAT unchecked or a zero rate, VAT is 0 and the total is still the taxable amount.
         var vat = VatBox.IsChecked == true && rate > 0m ? Math.Round(taxable - taxable / (1m + rate / 100m), 2) : 0m;
-        SubText.Text = "Ara toplam " + TablePrinterMoney(sub) + (disc > 0 ? "  −" + TablePrinterMoney(disc) : "");
-        VatText.Text = VatBox.IsChecked == true ? "KDV %" + ZalbeTix.WPF.Helpers.DecimalInput.Format(rate) + " dahil: " + TablePrinterMoney(vat) : "KDV yok";
-        TotalText.Text = TablePrinterMoney(taxable) + " ₺";
+        SubText.Text = "Ara toplam " + Money(sub) + (disc > 0 ? "  −" + Money(disc) : "");
+        VatText.Text = VatBox.IsChecked == true ? "KDV %" + ZalbeTix.WPF.Helpers.DecimalInput.Format(rate) + " dahil: " + Money(vat) : "KDV yok";
+        TotalText.Text = Money(taxable) + " ₺";
     }
     /// <summary>
     /// Uses Turkish number formatting, so 1234.5 becomes 1.234,50.
     /// </summary>
-    private static string TablePrinterMoney(decimal v) => v.ToString("#,##0.00", System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
+    private static string Money(decimal v) => v.ToString("#,##0.00", System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
 
     // ---- Kaydet ----
     private bool Apply()
