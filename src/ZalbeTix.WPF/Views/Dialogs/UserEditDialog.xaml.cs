@@ -49,7 +49,7 @@ public partial class UserEditDialog : DialogBase
         {
             // A typed PIN must be exactly four digits, so "123" and "12a4" are refused. It is
             // compared with the repeat box only after this check.
-            if (pin.Length != 4 || !pin.All(char.IsDigit))
+            if (pin.Length != ViewModels.LoginViewModel.PinLength || !pin.All(char.IsDigit))
             { ErrText.Text = "PIN 4 haneli rakam olmalı."; return; }
             if (pin != Pin2Box.Password) { ErrText.Text = "PIN'ler eşleşmiyor."; return; }
         }
