@@ -1,3 +1,5 @@
+using ZalbeTix.Core.Services;
+
 namespace ZalbeTix.WPF.Services;
 
 /// <summary>
@@ -33,7 +35,7 @@ public static class CurrentSession
     public static bool HasPermission(string code) => IsAdmin || Permissions.Contains(code);
 
     /// <summary>Maliyet görünür mü? Yönetici ya da ViewCost izni.</summary>
-    public static bool CanViewCost => HasPermission("ViewCost");
+    public static bool CanViewCost => HasPermission(PermissionCodes.ViewCost);
 
     /// <summary>Oturumu set et.</summary>
     public static void Set(int userId, string userName, string roleName, bool isAdmin, IEnumerable<string> permissions)

@@ -3,6 +3,7 @@ using ZalbeTix.Core.Entities;
 using ZalbeTix.WPF.ViewModels;
 using ZalbeTix.WPF.Views.Dialogs;
 using Microsoft.Extensions.Logging;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.Services;
 
@@ -61,7 +62,7 @@ public sealed class InvoiceFlow : IInvoiceFlow
         return (net, vat, net + vat);
     }
 
-    public bool CanIssue => CurrentSession.HasPermission("ManageEfatura") || CurrentSession.HasPermission("TakePayment");
+    public bool CanIssue => CurrentSession.HasPermission(PermissionCodes.ManageEfatura) || CurrentSession.HasPermission(PermissionCodes.TakePayment);
 
     /// <summary>İş emri kartında rozet etiketi (ör. "🧾 e-Fatura FAT-1 · 14.08.2026"); faturasızsa boş.</summary>
     public static string InvoiceLabelOf(ServiceTicket t) => t.HasInvoice

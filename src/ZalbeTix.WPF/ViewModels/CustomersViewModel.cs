@@ -6,6 +6,7 @@ using ZalbeTix.Core.Entities;
 using ZalbeTix.WPF.Services;
 using ZalbeTix.WPF.Views.Dialogs;
 using Microsoft.Extensions.Logging;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.ViewModels;
 
@@ -25,8 +26,8 @@ public partial class CustomersViewModel : ViewModelBase, INavigatedTo
     private readonly ILogger<CustomersViewModel> _logger;
     private int _loadSeq;
 
-    public bool CanManage => CurrentSession.HasPermission("ManageCustomers");
-    public bool CanTakePayment => CurrentSession.HasPermission("TakePayment");
+    public bool CanManage => CurrentSession.HasPermission(PermissionCodes.ManageCustomers);
+    public bool CanTakePayment => CurrentSession.HasPermission(PermissionCodes.TakePayment);
 
     public ObservableCollection<Customer> Customers { get; } = new();
 
@@ -198,7 +199,7 @@ public partial class CustomersViewModel : ViewModelBase, INavigatedTo
     private void FollowUp(Customer? c)
     {
         if (c is null) return;
-        if (!CurrentSession.HasPermission("ManageFollowUps"))
+        if (!CurrentSession.HasPermission(PermissionCodes.ManageFollowUps))
         {
             StatusMessage = "Yetkiniz yok (Müşteri takip).";
             return;

@@ -15,6 +15,7 @@ using ZalbeTix.WPF.Views.Dialogs;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.ViewModels;
 
@@ -83,7 +84,7 @@ public partial class EfaturaInboxViewModel : ViewModelBase, INavigatedTo
     [ObservableProperty] private string _rangeLabel = string.Empty;
 
     /// <summary>Cari işleme yetkisi — faturayı cariye İŞLE adımının görünürlüğü.</summary>
-    public bool CanLedger => Services.CurrentSession.HasPermission("ManageSuppliers");
+    public bool CanLedger => Services.CurrentSession.HasPermission(PermissionCodes.ManageSuppliers);
 
     [RelayCommand] private void ToggleOnlyNew() => OnlyNew = !OnlyNew;
     [RelayCommand] private void ClearSearch() => SearchTerm = string.Empty;

@@ -7,6 +7,7 @@ using ZalbeTix.WPF.Views.Dialogs;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.ViewModels;
 
@@ -26,7 +27,7 @@ public partial class FollowUpsViewModel : ViewModelBase, INavigatedTo
     public IReadOnlyList<FollowUpModeOption> ModeOptions => FollowUpModeOption.All;
 
     /// <summary>Müşteri takip yazma yetkisi.</summary>
-    public bool CanManage => CurrentSession.HasPermission("ManageFollowUps");
+    public bool CanManage => CurrentSession.HasPermission(PermissionCodes.ManageFollowUps);
 
     /// <summary>Hızlı filtreler — sırayla üstten.</summary>
     public IReadOnlyList<FilterOption> Filters { get; } =

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.ViewModels;
 
@@ -54,15 +55,15 @@ public static class NavMenu
         new(Dashboard, "Servis Panosu", "Açık işler, durumlar, arama", "🔧", "#FF3B82F6", ""),
         new(NewTicket, "Yeni İş Emri", "Araç kabul, arıza kaydı", "➕", "#FF2E7D32", ""),
         new(Customers, "Müşteriler", "Cari kartlar, geçmiş", "👤", "#FF0F766E", ""),
-        new(Quotes, "Teklif & Sipariş", "Teklif ver, siparişi iş emrine çevir", "📝", "#FF1D4ED8", "ManageQuotes"),
+        new(Quotes, "Teklif & Sipariş", "Teklif ver, siparişi iş emrine çevir", "📝", "#FF1D4ED8", PermissionCodes.ManageQuotes),
         new(FollowUps, "Müşteri Takip", "Hatırlatma, SMS, arama planı", "📞", "#FFBE123C", ""),
-        new(Catalog, "Envanter", "Parça / işçilik, stok, alım", "📦", "#FF7C3AED", "ManageCatalog"),
-        new(Reports, "Raporlar", "Ciro, kâr, tahsilat", "📊", "#FF00838F", "ViewReports"),
-        new(Efatura, "e-Fatura (Gelen)", "Alış faturası → ürün + stok", "🧾", "#FFB45309", "ManageEfatura"),
-        new(Invoices, "Kesilen Faturalar", "Satış, iade, iptal", "🧾", "#FF6D28D9", "ManageEfatura"),
-        new(Suppliers, "Tedarikçiler", "Alış carisi, borç, ödeme", "🏭", "#FF6D4C41", "ManageSuppliers"),
-        new(Users, "Kullanıcılar", "Kullanıcı ve roller", "🔐", "#FF8E24AA", "ManageUsers"),
-        new(Settings, "Ayarlar", "İşletme, KDV, yazıcı, SQL", "⚙", "#FF455A64", "ManageSettings"),
+        new(Catalog, "Envanter", "Parça / işçilik, stok, alım", "📦", "#FF7C3AED", PermissionCodes.ManageCatalog),
+        new(Reports, "Raporlar", "Ciro, kâr, tahsilat", "📊", "#FF00838F", PermissionCodes.ViewReports),
+        new(Efatura, "e-Fatura (Gelen)", "Alış faturası → ürün + stok", "🧾", "#FFB45309", PermissionCodes.ManageEfatura),
+        new(Invoices, "Kesilen Faturalar", "Satış, iade, iptal", "🧾", "#FF6D28D9", PermissionCodes.ManageEfatura),
+        new(Suppliers, "Tedarikçiler", "Alış carisi, borç, ödeme", "🏭", "#FF6D4C41", PermissionCodes.ManageSuppliers),
+        new(Users, "Kullanıcılar", "Kullanıcı ve roller", "🔐", "#FF8E24AA", PermissionCodes.ManageUsers),
+        new(Settings, "Ayarlar", "İşletme, KDV, yazıcı, SQL", "⚙", "#FF455A64", PermissionCodes.ManageSettings),
     };
 
     public static IEnumerable<NavTile> Visible() =>

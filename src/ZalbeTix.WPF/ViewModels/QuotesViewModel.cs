@@ -7,6 +7,7 @@ using ZalbeTix.WPF.Services;
 using ZalbeTix.WPF.Services.Printing;
 using ZalbeTix.WPF.Views.Dialogs;
 using Microsoft.Extensions.Logging;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.ViewModels;
 
@@ -38,7 +39,7 @@ public partial class QuotesViewModel : ViewModelBase, INavigatedTo
     private readonly ILogger<QuotesViewModel> _logger;
     private int _loadSeq;
 
-    public bool CanManage => CurrentSession.HasPermission("ManageQuotes");
+    public bool CanManage => CurrentSession.HasPermission(PermissionCodes.ManageQuotes);
 
     public ObservableCollection<Quote> Items { get; } = new();
 
@@ -267,7 +268,7 @@ public partial class QuotesViewModel : ViewModelBase, INavigatedTo
     {
         var q = SelectedQuote;
         if (q is null) { StatusMessage = "Listeden bir kayıt seçin."; return; }
-        if (!CurrentSession.HasPermission("ManageFollowUps")) { StatusMessage = "Yetkiniz yok (Müşteri takip)."; return; }
+        if (!CurrentSession.HasPermission(PermissionCodes.ManageFollowUps)) { StatusMessage = "Yetkiniz yok (Müşteri takip)."; return; }
         if (q.CustomerId is not int customerId) { StatusMessage = q.QuoteNo + ": kayıtlı müşteri yok; takip planlanamaz."; return; }
         var f = new CustomerFollowUp
         {

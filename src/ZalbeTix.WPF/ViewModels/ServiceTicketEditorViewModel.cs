@@ -8,6 +8,7 @@ using ZalbeTix.WPF.Views.Dialogs;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.ViewModels;
 
@@ -150,9 +151,9 @@ public partial class ServiceTicketEditorViewModel : ViewModelBase, INavigatedTo
 
     // ─── Yetkiler ───
     public bool CanViewCost => CurrentSession.CanViewCost;
-    public bool CanTakePayment => CurrentSession.HasPermission("TakePayment");
-    public bool CanDelete => CurrentSession.HasPermission("DeleteTicket");
-    public bool CanManageCustomers => CurrentSession.HasPermission("ManageCustomers");
+    public bool CanTakePayment => CurrentSession.HasPermission(PermissionCodes.TakePayment);
+    public bool CanDelete => CurrentSession.HasPermission(PermissionCodes.DeleteTicket);
+    public bool CanManageCustomers => CurrentSession.HasPermission(PermissionCodes.ManageCustomers);
 
     [RelayCommand] private void ToggleCostInfo() { if (CanViewCost) ShowCostInfo = !ShowCostInfo; }
 
@@ -378,7 +379,7 @@ public partial class ServiceTicketEditorViewModel : ViewModelBase, INavigatedTo
     [RelayCommand]
     private async Task PlanFollowUpAsync()
     {
-        if (!CurrentSession.HasPermission("ManageFollowUps"))
+        if (!CurrentSession.HasPermission(PermissionCodes.ManageFollowUps))
         { StatusMessage = "Yetkiniz yok (Müşteri takip)."; return; }
         if (_ticketId <= 0 && !await PersistAsync()) return;
         if (!_customerId.HasValue) { StatusMessage = "Önce müşteri seçin."; return; }

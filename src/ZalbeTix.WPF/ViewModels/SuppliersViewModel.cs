@@ -6,6 +6,7 @@ using ZalbeTix.WPF.Views.Dialogs;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.ViewModels;
 
@@ -21,7 +22,7 @@ public partial class SuppliersViewModel : ViewModelBase, INavigatedTo
     private readonly ILogger<SuppliersViewModel> _logger;
     private int _loadSeq;
 
-    public bool CanManage => CurrentSession.HasPermission("ManageSuppliers");
+    public bool CanManage => CurrentSession.HasPermission(PermissionCodes.ManageSuppliers);
 
     public ObservableCollection<Supplier> Suppliers { get; } = new();
 

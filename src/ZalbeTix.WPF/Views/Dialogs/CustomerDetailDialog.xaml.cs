@@ -12,6 +12,7 @@ using ZalbeTix.Core.Abstractions;
 using ZalbeTix.Core.Entities;
 using ZalbeTix.WPF.Services;
 using ZalbeTix.WPF.Services.Printing;
+using ZalbeTix.Core.Services;
 
 
 namespace ZalbeTix.WPF.Views.Dialogs;
@@ -45,7 +46,7 @@ public partial class CustomerDetailDialog : DialogBase
         InitializeComponent();
         _c = c; _customers = customers; _tickets = tickets; _settings = settings; _invoiceFlow = invoiceFlow; _openTicket = openTicket;
         // The collect button is shown only to users holding the TakePayment permission.
-        CollectBtn.Visibility = CurrentSession.HasPermission("TakePayment")
+        CollectBtn.Visibility = CurrentSession.HasPermission(PermissionCodes.TakePayment)
             ? Visibility.Visible : Visibility.Collapsed;
         // LoadAsync catches its own exceptions, so this async handler does not throw into the
         // dispatcher.

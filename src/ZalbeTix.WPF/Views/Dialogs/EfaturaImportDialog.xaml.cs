@@ -15,6 +15,7 @@ using ZalbeTix.Core.Abstractions;
 using ZalbeTix.Core.Entities;
 using ZalbeTix.WPF.Helpers;
 using ZalbeTix.WPF.Services;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.Views.Dialogs;
 
@@ -75,7 +76,7 @@ public partial class EfaturaImportDialog : DialogBase
         DataContext = this;
 
         // ── cari paneli ──
-        bool canSuppliers = _suppliers is not null && CurrentSession.HasPermission("ManageSuppliers");
+        bool canSuppliers = _suppliers is not null && CurrentSession.HasPermission(PermissionCodes.ManageSuppliers);
         SupplierPanel.Visibility = canSuppliers ? Visibility.Visible : Visibility.Collapsed;
         // The checkbox label shows the payable amount with thousands grouping and two decimals.
         LedgerCheck.Content = $"Carisine borç yaz ({_invoice.PayableAmount:#,##0.00} ₺)";

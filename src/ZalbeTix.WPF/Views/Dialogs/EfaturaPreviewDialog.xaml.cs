@@ -10,6 +10,7 @@ using ZalbeTix.WPF.Services;
 using ZalbeTix.Core.Abstractions;
 using ZalbeTix.Core.Entities;
 using CommunityToolkit.Mvvm.ComponentModel;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.Views.Dialogs;
 
@@ -24,7 +25,7 @@ public partial class EfaturaPreviewDialog : DialogBase
         InitializeComponent();
         _inv = inv; _suppliers = suppliers; _inLedger = inLedger;
         // Tedarikçi kartı: yalnız yetkili + sağlayıcı geçilmişse.
-        bool canSuppliers = suppliers is not null && CurrentSession.HasPermission("ManageSuppliers");
+        bool canSuppliers = suppliers is not null && CurrentSession.HasPermission(PermissionCodes.ManageSuppliers);
         SupplierPanel.Visibility = canSuppliers ? Visibility.Visible : Visibility.Collapsed;
         // Waiting for Loaded lets the window appear before the supplier list arrives. The
         // null-forgiving use of _suppliers in SuggestSupplierAsync relies on this handler being

@@ -19,6 +19,7 @@ using ZalbeTix.Core.Entities;
 using ZalbeTix.WPF.Helpers;
 using ZalbeTix.WPF.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.Views.Dialogs;
 
@@ -30,7 +31,7 @@ public partial class StockCountDialog : DialogBase
     private readonly IStockService _stock;
 
     /// <summary>Maliyet izni yoksa değer sütunu gizlenir.</summary>
-    public bool ShowValue { get; } = CurrentSession.HasPermission("ViewCost");
+    public bool ShowValue { get; } = CurrentSession.HasPermission(PermissionCodes.ViewCost);
     public string Summary { get; private set; } = string.Empty;
 
     /// <summary>Sayım satırı; fark: yazılan eldeki ile eski eldeki (+/−).</summary>

@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using ZalbeTix.Core.Abstractions;
 using ZalbeTix.WPF.Services.Printing;
 using ZalbeTix.Core.Entities;
+using ZalbeTix.Core.Services;
 
 namespace ZalbeTix.WPF.Views.Dialogs;
 
@@ -37,7 +38,7 @@ public partial class SupplierDetailDialog : DialogBase
         _s = s; _suppliers = suppliers; _settings = settings;
         // The same permission decides the CanVoid flag in LoadAsync, so users without it see
         // neither the entry buttons nor a void action.
-        bool canManage = Services.CurrentSession.HasPermission("ManageSuppliers");
+        bool canManage = Services.CurrentSession.HasPermission(PermissionCodes.ManageSuppliers);
         InvBtn.Visibility = RetBtn.Visibility = PayBtn.Visibility = canManage ? Visibility.Visible : Visibility.Collapsed;
         // Loading waits until the window is shown; LoadAsync catches its own exceptions, so this
         // async lambda never throws into the dispatcher.
@@ -61,7 +62,7 @@ public partial class SupplierDetailDialog : DialogBase
             BalText.Text  = $"{_s.Balance:#,##0.00} ₺";
             CntText.Text  = _s.InvoiceCount.ToString();
 
-            bool canManage = Services.CurrentSession.HasPermission("ManageSuppliers");
+            bool canManage = Services.CurrentSession.HasPermission(PermissionCodes.ManageSuppliers);
             decimal running = 0;
             var rows = new List<Row>();
             foreach (var t in _rows.Reverse())
